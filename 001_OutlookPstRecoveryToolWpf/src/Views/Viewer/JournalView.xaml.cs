@@ -1,0 +1,22 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace OutlookPstRecoveryTool.Wpf.Views.Viewer
+{
+    public partial class JournalView : UserControl
+    {
+        public JournalView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Handling the request stops the scroll viewer from jumping to a focused or selected
+        /// child.
+        /// </summary>
+        private void JournalScrollViewer_RequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
+        {
+            e.Handled = true;
+        }
+    }
+}
