@@ -21,7 +21,7 @@ namespace PstProcessor.Services.Pst
         private PstEngine? _engine;
         private readonly ILoggingService? _logger;
 
-        public PstEncodingType Encoding => PstEncodingType.ANSI;
+        public PstEncodingType Encoding => PstEncodingType.Ansi;
 
         public AnsiPstReader(ILoggingService? logger = null)
         {

@@ -31,7 +31,7 @@ namespace PstProcessor.Services.Pst
             }
             catch (Exception ex)
             {
-                throw new PstCorruptedException(filePath, headerCorrupted: true, ex.Message);
+                throw new PstCorruptedException(filePath, isHeaderValid: false, ex.Message);
             }
             return Task.CompletedTask;
         }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using OutlookPstRecoveryTool.Core.Interfaces;
-using OutlookPstRecoveryTool.Core.Models;
+using PstProcessor.Core.Interfaces;
+using PstProcessor.Core.Models;
 
 namespace OutlookPstRecoveryTool.Services.Logging
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using PstProcessor.Services.Pst.Ltp;
 
 namespace OutlookPstRecoveryTool.Services.Pst.Ltp
 {

@@ -179,7 +179,7 @@ namespace PstProcessor.Services.Conversion
                             // Count recovery based on item type
                             switch (item.ItemType)
                             {
-                                case PstItemType.Appointment:
+                                case PstItemType.Calendar:
                                     result.CalendarItemsRecovered++;
                                     break;
                                 case PstItemType.Contact:
@@ -350,7 +350,7 @@ namespace PstProcessor.Services.Conversion
                     ItemsProcessed = itemList.Count,
                     ItemsSucceeded = savedCount,
                     EmailsRecovered = itemList.Count(x => x.ItemType == PstItemType.Email),
-                    CalendarItemsRecovered = itemList.Count(x => x.ItemType == PstItemType.Appointment),
+                    CalendarItemsRecovered = itemList.Count(x => x.ItemType == PstItemType.Calendar),
                     ContactsRecovered = itemList.Count(x => x.ItemType == PstItemType.Contact),
                     TasksRecovered = itemList.Count(x => x.ItemType == PstItemType.Task),
                     JournalsRecovered = itemList.Count(x => x.ItemType == PstItemType.Journal),
@@ -375,7 +375,7 @@ namespace PstProcessor.Services.Conversion
         {
             switch (item.ItemType)
             {
-                case PstItemType.Appointment:
+                case PstItemType.Calendar:
                     SaveRecoveredCalendarItem(item, targetFolder);
                     break;
                 case PstItemType.Contact:
@@ -1064,7 +1064,7 @@ namespace PstProcessor.Services.Conversion
                          var co = c?.CompanyName;
                          return $"CONTACT:{dn?.Trim()}|{em?.Trim()}|{ph?.Trim()}|{co?.Trim()}";
                      }
-                 case PstItemType.Appointment:
+                 case PstItemType.Calendar:
                      {
                          var ca = item.CalendarDetails;
                          // Times are compared by Ticks, so appointments must start and end at
