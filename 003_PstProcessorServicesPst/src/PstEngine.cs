@@ -658,20 +658,18 @@ namespace PstProcessor.Services.Pst
             var contentId = pc.GetString(0x3712);
             var size = pc.GetInt32(0x0E20) ?? 0;
 
-            // Content is read only when the opener is called, and each call reads the property
-            // again and returns a new stream; the property context stays referenced until then.
+            // Content is read here, while the engine's file is open, so the opener still works
+            // after the reader is disposed; each call returns a new stream over those bytes.
             Func<Stream> opener;
             if (isEmbedded)
             {
+                byte[] internalBytes = null;
+                try { internalBytes = pc.GetBinary(0x3701); }
+                catch { }
                 opener = () => 
                 {
-                    try 
-                    {
-                        var internalBytes = pc.GetBinary(0x3701);
-                        if (internalBytes != null && internalBytes.Length > 0)
-                            return new MemoryStream(internalBytes);
-                    }
-                    catch { }
+                    if (internalBytes != null && internalBytes.Length > 0)
+                        return new MemoryStream(internalBytes);
                     // When the embedded bytes are missing, empty or cannot be read, a short
                     // placeholder text is returned, so a caller never gets an empty stream for an
                     // embedded message.
@@ -680,12 +678,9 @@ namespace PstProcessor.Services.Pst
             }
             else
             {
-                opener = () =>
-                {
-                    var bytes = pc.GetBinary(0x3701);
-                    // A missing value gives an empty stream, not null.
-                    return new MemoryStream(bytes ?? new byte[0]);
-                };
+                var bytes = pc.GetBinary(0x3701);
+                // A missing value gives an empty stream, not null.
+                opener = () => new MemoryStream(bytes ?? new byte[0]);
             }
 
             return new PstAttachment

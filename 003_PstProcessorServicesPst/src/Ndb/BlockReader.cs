@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using PstProcessor.Core.Models;
 
 namespace PstProcessor.Services.Pst.Ndb
 {
@@ -9,12 +10,14 @@ namespace PstProcessor.Services.Pst.Ndb
         private readonly Stream _stream;
         private readonly IReadOnlyDictionary<ulong, BbtEntry> _blockLookup;
         private readonly byte _cryptMethod;
+        private readonly PstEncodingType _encoding;
 
-        public BlockReader(Stream stream, IReadOnlyDictionary<ulong, BbtEntry> blockLookup, byte cryptMethod)
+        public BlockReader(Stream stream, IReadOnlyDictionary<ulong, BbtEntry> blockLookup, byte cryptMethod, PstEncodingType encoding)
         {
             _stream = stream ?? throw new ArgumentNullException(nameof(stream));
             _blockLookup = blockLookup ?? throw new ArgumentNullException(nameof(blockLookup));
             _cryptMethod = cryptMethod;
+            _encoding = encoding;
         }
 
         public byte[] ReadBlockBytes(ulong bid)
@@ -29,7 +32,8 @@ namespace PstProcessor.Services.Pst.Ndb
                 return ReadXBlock(rawData, rawData[1] == 0x02);
             }
 
-            Decrypt(rawData, bid);
+            // Internal blocks (BID bit 0x02: SLBLOCK, SIBLOCK) are never encrypted.
+            if ((bid & 0x02) == 0) Decrypt(rawData, bid);
             return rawData;
         }
 
@@ -55,8 +59,10 @@ namespace PstProcessor.Services.Pst.Ndb
             ushort entryCount = BitConverter.ToUInt16(indexBlockBytes, 2);
             uint totalDataSize = BitConverter.ToUInt32(indexBlockBytes, 4);
 
+            // ANSI XBLOCK entries are 4-byte BIDs, Unicode ones 8-byte.
+            int bidSize = _encoding == PstEncodingType.Ansi ? 4 : 8;
             // Maximum entries allowed given the block size
-            int maxEntries = (indexBlockBytes.Length - 8) / 8;
+            int maxEntries = (indexBlockBytes.Length - 8) / bidSize;
             if (entryCount > maxEntries) entryCount = (ushort)maxEntries;
 
             var combined = new byte[totalDataSize];
@@ -64,7 +70,7 @@ namespace PstProcessor.Services.Pst.Ndb
 
             for (int i = 0; i < entryCount; i++)
             {
-                ulong childBid = BitConverter.ToUInt64(indexBlockBytes, 8 + i * 8);
+                ulong childBid = bidSize == 4 ? BitConverter.ToUInt32(indexBlockBytes, 8 + i * 4) : BitConverter.ToUInt64(indexBlockBytes, 8 + i * 8);
                 if (childBid == 0) continue;
 
                 byte[] childData;

@@ -55,7 +55,7 @@ namespace PstProcessor.Services.Pst.Ndb
             }
 
             byte cryptMethod = _header?.CryptMethod ?? (byte)1;
-            _blockReader = new BlockReader(_stream, _blocksByBid, cryptMethod);
+            _blockReader = new BlockReader(_stream, _blocksByBid, cryptMethod, encoding);
         }
 
         /// <summary>

@@ -72,6 +72,9 @@ namespace PstProcessor.Services.Pst.Ndb
             ushort cEnt = BitConverter.ToUInt16(buffer, 2);
 
             bool isUnicode = (encoding != PstEncodingType.Ansi);
+            // A Unicode SLBLOCK/SIBLOCK has 4 bytes of padding after its header, so its first
+            // entry is at offset 8; an ANSI one starts at 4.
+            int firstRecordOffset = isUnicode ? 8 : 4;
 
             if (cLevel == 0)
             {
@@ -79,7 +82,7 @@ namespace PstProcessor.Services.Pst.Ndb
                 int recordSize = isUnicode ? 24 : 12;
                 for (int i = 0; i < cEnt; i++)
                 {
-                    int recordOffset = 4 + (i * recordSize);
+                    int recordOffset = firstRecordOffset + (i * recordSize);
                     // When cEnt claims more records than the buffer holds, the records that fit
                     // are kept and the rest are dropped.
                     if (recordOffset + recordSize > buffer.Length)
@@ -119,7 +122,7 @@ namespace PstProcessor.Services.Pst.Ndb
                 int recordSize = isUnicode ? 16 : 8;
                 for (int i = 0; i < cEnt; i++)
                 {
-                    int recordOffset = 4 + (i * recordSize);
+                    int recordOffset = firstRecordOffset + (i * recordSize);
                     if (recordOffset + recordSize > buffer.Length)
                     {
                         break;
