@@ -7,11 +7,8 @@ using Xunit;
 
 namespace OutlookPstRecoveryTool.Tests
 {
-    public class HeaderAndCryptTests : IDisposable
+    public class HeaderAndCryptTests : TempFolderTest
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory("pst-header-").FullName;
-
-        public void Dispose() => Directory.Delete(_dir, true);
 
         [Fact]
         public void DetectEncoding_TellsUnicodeFromAnsiAndRejectsOtherFiles()

@@ -9,11 +9,8 @@ using Xunit;
 
 namespace OutlookPstRecoveryTool.Tests
 {
-    public class ReadingTests : IDisposable
+    public class ReadingTests : TempFolderTest
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory("pst-read-").FullName;
-
-        public void Dispose() => Directory.Delete(_dir, true);
 
         private static async Task<List<PstItem>> ReadAll(string path)
         {
