@@ -1,9 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
-using OutlookPstRecoveryTool.Core.Interfaces;
-using OutlookPstRecoveryTool.Services.Conversion;
+using PstProcessor.Core.Interfaces;
+using PstProcessor.Services.Conversion;
 using OutlookPstRecoveryTool.Services.Licensing;
 using OutlookPstRecoveryTool.Services.Logging;
-using OutlookPstRecoveryTool.Services.Pst;
+using PstProcessor.Services.Pst;
 using OutlookPstRecoveryTool.Wpf.Infrastructure;
 using OutlookPstRecoveryTool.Wpf.Theming;
 using OutlookPstRecoveryTool.Wpf.ViewModels;

@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using OutlookPstRecoveryTool.Core.Interfaces;
+using PstProcessor.Core.Interfaces;
 using OutlookPstRecoveryTool.Wpf.Views.Common;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;

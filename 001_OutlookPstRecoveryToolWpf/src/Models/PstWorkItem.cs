@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using OutlookPstRecoveryTool.Core.Models;
+using PstProcessor.Core.Models;
 
 namespace OutlookPstRecoveryTool.Wpf.Models
 {

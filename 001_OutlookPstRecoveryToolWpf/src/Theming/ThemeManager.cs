@@ -82,6 +82,21 @@ namespace OutlookPstRecoveryTool.Wpf.Theming
             ThemeChanged?.Invoke(null, theme);
         }
 
+        /// <summary>
+        /// Keeps a dialog's title bar in step with the theme: applied once its handle exists, again
+        /// on Loaded, and on every theme change until the dialog closes (the static event would
+        /// otherwise keep the closed dialog alive).
+        /// </summary>
+        public static void FollowTheme(Window window)
+        {
+            window.SourceInitialized += (_, _) => ApplyImmersiveDarkMode(window, Current == AppTheme.Dark);
+            window.Loaded += (_, _) => ApplyImmersiveDarkMode(window, Current == AppTheme.Dark);
+
+            EventHandler<AppTheme> onThemeChanged = (_, theme) => ApplyImmersiveDarkMode(window, theme == AppTheme.Dark);
+            ThemeChanged += onThemeChanged;
+            window.Closed += (_, _) => ThemeChanged -= onThemeChanged;
+        }
+
         public static void ApplyImmersiveDarkMode(Window window, bool isDark)
         {
             try

@@ -42,13 +42,13 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             set => Set(ref _isSelected, value);
         }
 
-        public OutlookPstRecoveryTool.Core.Models.PstAttachment RawAttachment { get; }
+        public PstProcessor.Core.Models.PstAttachment RawAttachment { get; }
         public string FileName { get; }
         public long SizeInBytes { get; }
         public string FormattedSize { get; }
         public ICommand SaveCommand { get; }
 
-        public AttachmentItemViewModel(OutlookPstRecoveryTool.Core.Models.PstAttachment att, System.Action<AttachmentItemViewModel> onSave)
+        public AttachmentItemViewModel(PstProcessor.Core.Models.PstAttachment att, System.Action<AttachmentItemViewModel> onSave)
         {
             RawAttachment = att ?? throw new System.ArgumentNullException(nameof(att));
             // A blank file name falls back to "Attachment.dat" so a save always has a name to use.

@@ -8,7 +8,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Windows.Input;
-    using OutlookPstRecoveryTool.Core.Models;
+    using PstProcessor.Core.Models;
     using OutlookPstRecoveryTool.Wpf.Infrastructure;
 
     public class ViewerEmailItem : ViewModelBase

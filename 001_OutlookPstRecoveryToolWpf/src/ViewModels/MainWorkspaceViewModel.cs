@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using OutlookPstRecoveryTool.Core.Interfaces;
-using OutlookPstRecoveryTool.Core.Models;
+using PstProcessor.Core.Interfaces;
+using PstProcessor.Core.Models;
 using OutlookPstRecoveryTool.Wpf.Infrastructure;
 using OutlookPstRecoveryTool.Wpf.Models;
 
@@ -1876,7 +1876,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                 {
                     switch (item.ItemType)
                     {
-                        case PstItemType.CalendarEvent:
+                        case PstItemType.Calendar:
                             ViewerCalendar.Add(new ViewerCalendarItem(item));
                             break;
                         case PstItemType.Contact:

@@ -1,5 +1,5 @@
 using System;
-using OutlookPstRecoveryTool.Core.Models;
+using PstProcessor.Core.Models;
 using OutlookPstRecoveryTool.Wpf.Infrastructure;
 
 namespace OutlookPstRecoveryTool.Wpf.ViewModels;

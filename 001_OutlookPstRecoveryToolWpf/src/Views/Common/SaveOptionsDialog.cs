@@ -23,12 +23,7 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Common
             // Null becomes empty, which leaves the Save check to require a folder.
             TxtOutputDir.Text = initialOutputDir ?? string.Empty;
 
-            SourceInitialized += (_, _) => ThemeManager.ApplyImmersiveDarkMode(this, ThemeManager.Current == AppTheme.Dark);
-            Loaded += (_, _) => ThemeManager.ApplyImmersiveDarkMode(this, ThemeManager.Current == AppTheme.Dark);
-
-            EventHandler<AppTheme> onThemeChanged = (_, theme) => ThemeManager.ApplyImmersiveDarkMode(this, theme == AppTheme.Dark);
-            ThemeManager.ThemeChanged += onThemeChanged;
-            Closed += (_, _) => ThemeManager.ThemeChanged -= onThemeChanged;
+            ThemeManager.FollowTheme(this);
         }
 
         private void Browse_Click(object sender, RoutedEventArgs e)

@@ -10,20 +10,10 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Common
         {
             InitializeComponent();
 
-            // Dark mode is applied at SourceInitialized, once the window handle exists, and again
-            // on Loaded.
-            SourceInitialized += (_, _) => ThemeManager.ApplyImmersiveDarkMode(this, ThemeManager.Current == AppTheme.Dark);
-            
-            Loaded += (_, _) =>
-            {
-                ThemeManager.ApplyImmersiveDarkMode(this, ThemeManager.Current == AppTheme.Dark);
-                CloseBtn.Focus();
-            };
-
-            EventHandler<AppTheme> onThemeChanged = (_, theme) => ThemeManager.ApplyImmersiveDarkMode(this, theme == AppTheme.Dark);
-            ThemeManager.ThemeChanged += onThemeChanged;
-            // Unsubscribing from the static theme event on close lets the closed dialog be freed.
-            Closed += (_, _) => ThemeManager.ThemeChanged -= onThemeChanged;
+            // Dark mode follows the theme from SourceInitialized, once the window handle exists,
+            // until the dialog closes.
+            ThemeManager.FollowTheme(this);
+            Loaded += (_, _) => CloseBtn.Focus();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using OutlookPstRecoveryTool.Wpf.ViewModels;
-using OutlookPstRecoveryTool.Core.Interfaces;
+using PstProcessor.Core.Interfaces;
 using OutlookPstRecoveryTool.Wpf.Infrastructure;
 using OutlookPstRecoveryTool.Wpf.Views.Common;
 using OutlookPstRecoveryTool.Wpf.Theming;

@@ -1,0 +1,12 @@
+namespace OutlookPstRecoveryTool.Wpf.Models
+{
+    public enum PstWorkStatus
+    {
+        Queued,
+        Processing,
+        Healthy,
+        Repaired,
+        Corrupted,
+        Failed
+    }
+}

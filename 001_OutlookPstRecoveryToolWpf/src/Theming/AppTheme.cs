@@ -1,0 +1,8 @@
+namespace OutlookPstRecoveryTool.Wpf.Theming
+{
+    public enum AppTheme
+    {
+        Light,
+        Dark
+    }
+}

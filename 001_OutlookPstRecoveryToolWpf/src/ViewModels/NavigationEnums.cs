@@ -1,0 +1,16 @@
+namespace OutlookPstRecoveryTool.Wpf.ViewModels
+{
+    public enum NavSection
+    {
+        Queue,
+        Viewer
+    }
+
+    public enum QueueFilterCategory
+    {
+        All,
+        NotScanned,
+        Healthy,
+        Attention
+    }
+}
