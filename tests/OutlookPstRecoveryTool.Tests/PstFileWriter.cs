@@ -151,13 +151,15 @@ namespace OutlookPstRecoveryTool.Tests
             int bbtLeaves = (blocks.Count + entryArea / bbtEntry - 1) / (entryArea / bbtEntry);
             int pageCount = nbtLeaves + bbtLeaves + (nbtLeaves > 1 ? 1 : 0) + (bbtLeaves > 1 ? 1 : 0);
 
-            // Blocks follow the pages, each at a 64-byte boundary with its trailer.
+            // Blocks follow the pages, each at a 64-byte boundary with its trailer at the end.
+            int trailerSize = _unicode ? 16 : 12;
+            int Span(int length) => (length + trailerSize + 63) / 64 * 64;
             long offset = 1024 + pageCount * 512L;
             var blockOffsets = new Dictionary<ulong, long>();
             foreach (var block in blocks)
             {
                 blockOffsets[block.Bid] = offset;
-                offset += (block.Bytes.Length + (_unicode ? 16 : 12) + 63) / 64 * 64;
+                offset += Span(block.Bytes.Length);
             }
             var file = new byte[offset];
             foreach (var block in blocks)
@@ -166,7 +168,7 @@ namespace OutlookPstRecoveryTool.Tests
                 if ((block.Bid & 0x02) == 0) Encrypt(bytes, block.Bid);
                 long at = blockOffsets[block.Bid];
                 Array.Copy(bytes, 0, file, at, bytes.Length);
-                int trailer = (int)at + (bytes.Length + (_unicode ? 16 : 12) + 63) / 64 * 64 - (_unicode ? 16 : 12);
+                int trailer = (int)at + Span(bytes.Length) - trailerSize;
                 BitConverter.GetBytes((ushort)bytes.Length).CopyTo(file, trailer);
                 if (_unicode) BitConverter.GetBytes(block.Bid).CopyTo(file, trailer + 8);
                 else BitConverter.GetBytes((uint)block.Bid).CopyTo(file, trailer + 4);
