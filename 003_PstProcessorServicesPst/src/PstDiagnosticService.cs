@@ -84,9 +84,9 @@ namespace PstProcessor.Services.Pst
                     report.StoredHeaderCrc = header.StoredCrcPartial;
                     report.CalculatedHeaderCrc = header.CalculatedCrcPartial;
                     report.IsHeaderCrcValid = header.IsCrcValid;
-                    // Set unconditionally once the header reads without throwing. No separate
-                    // sentinel comparison is made here.
-                    report.IsSentinelValid = true;
+                    // An ANSI header may read through its root-offset fallback with a bad sentinel,
+                    // so the header's own comparison is taken.
+                    report.IsSentinelValid = header.IsSentinelValid;
                     
                     // Codes 0 to 2 get descriptive names. Any other byte is shown as hex, for
                     // example 0x10, and is not treated as an error.

@@ -271,7 +271,7 @@ namespace PstProcessor.Services.Pst
 
                 foreach (var sub in subnodes.Values)
                 {
-                    if ((sub.Nid & 0x1Fu) != 0x01u)
+                    if ((sub.Nid & 0x1Fu) != 0x12u)
                         continue;
                     try
                     {
@@ -422,7 +422,7 @@ namespace PstProcessor.Services.Pst
                         duration = (int)(endTime.Value - startTime.Value).TotalMinutes;
                     }
 
-                    var loc = pc.GetString(namedProps, 0x8208u, 0x370B);
+                    var loc = pc.GetString(namedProps, 0x8208u, 0x3A0D);
                     // When the boolean is absent, the 0x8215 value decides: exactly 1 means
                     // all-day; absent or any other value means false.
                     var allDay = pc.GetBoolean(namedProps, 0x8200u, 0)
@@ -499,9 +499,9 @@ namespace PstProcessor.Services.Pst
                         Email1 = mail1,
                         Email2 = mail2,
                         Email3 = mail3,
-                        WorkStreet = pc.GetString(0x3A27),
-                        WorkCity = pc.GetString(0x3A28),
-                        WorkState = pc.GetString(0x3A29),
+                        WorkStreet = pc.GetString(0x3A29),
+                        WorkCity = pc.GetString(0x3A27),
+                        WorkState = pc.GetString(0x3A28),
                         WorkPostalCode = pc.GetString(0x3A2A),
                         WorkCountry = pc.GetString(0x3A26),
                         HomeStreet = pc.GetString(0x3A5D),

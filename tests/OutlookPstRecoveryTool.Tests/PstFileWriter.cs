@@ -43,11 +43,16 @@ namespace OutlookPstRecoveryTool.Tests
         }
 
         /// <summary>Adds a message node; each attachment becomes an attachment subnode (NID type 0x05).</summary>
-        public uint AddMessage(uint parentNid, Props props, params Props[] attachments)
+        public uint AddMessage(uint parentNid, Props props, params Props[] attachments) => AddMessage(parentNid, props, attachments, new Props[0]);
+
+        /// <summary>The same, with a recipient table subnode (NID 0x692, type 0x12) of one row per recipient when there are any.</summary>
+        public uint AddMessage(uint parentNid, Props props, Props[] attachments, Props[] recipients)
         {
             uint nid = NewNid(0x04);
             var subnodes = new List<(uint Nid, ulong Data, ulong Sub)>();
             ulong data = AddDataBlock(BuildPropertyContext(props, subnodes));
+            if (recipients.Length > 0)
+                subnodes.Add((0x692, AddDataBlock(BuildTableContext(recipients)), 0));
             foreach (var attachment in attachments)
             {
                 var attachmentSubnodes = new List<(uint, ulong, ulong)>();
@@ -125,10 +130,62 @@ namespace OutlookPstRecoveryTool.Tests
             }
             items[0] = new BinaryWriterEx().U8(0xB5).U8(2).U8(6).U8(0).U32(2 << 5).ToArray();
             items[1] = records.ToArray();
+            return BuildHeap(items, 0xBC);
+        }
 
+        /// <summary>
+        /// A table context: the TCINFO (item 1, the user root), the row matrix (item 2), then one heap
+        /// item per variable-size cell. A column is the union of the rows' properties; 8-byte types
+        /// are held in the row, and a row's cell existence bitmap marks, from the most significant
+        /// bit of each byte, the columns that row has.
+        /// </summary>
+        public static byte[] BuildTableContext(IList<Props> rows)
+        {
+            var columns = rows.SelectMany(r => r.Values).GroupBy(v => v.Id).Select(g => g.First()).OrderBy(v => v.Id).ToList();
+            int Size(Props.Value v) => v.Type == 0x0040 || v.Type == 0x0005 ? 8 : 4;
+            int cellsEnd = columns.Sum(Size), rowSize = cellsEnd + (columns.Count + 7) / 8;
+            var items = new List<byte[]> { null, null };
+            var matrix = new BinaryWriterEx();
+            foreach (var row in rows)
+            {
+                var mask = new byte[rowSize - cellsEnd];
+                for (int c = 0; c < columns.Count; c++)
+                {
+                    var cell = row.Values.FirstOrDefault(v => v.Id == columns[c].Id);
+                    if (cell == null)
+                    {
+                        matrix.Raw(new byte[Size(columns[c])]);
+                        continue;
+                    }
+                    mask[c / 8] |= (byte)(0x80 >> (c % 8));
+                    if (cell.Inline != null || Size(cell) == 8) matrix.Raw(cell.Inline ?? cell.Bytes);
+                    else
+                    {
+                        items.Add(cell.Bytes);
+                        matrix.U32((uint)items.Count << 5);
+                    }
+                }
+                matrix.Raw(mask);
+            }
+            var info = new BinaryWriterEx().U8(0x7C).U8((byte)columns.Count)
+                .U16(cellsEnd).U16(cellsEnd).U16(cellsEnd).U16(rowSize).U32(0).U32(2 << 5).U32(0);
+            int offset = 0;
+            for (int c = 0; c < columns.Count; c++)
+            {
+                info.U32((uint)columns[c].Id << 16 | columns[c].Type).U16(offset).U8((byte)Size(columns[c])).U8((byte)c);
+                offset += Size(columns[c]);
+            }
+            items[0] = info.ToArray();
+            items[1] = matrix.ToArray();
+            return BuildHeap(items, 0x7C);
+        }
+
+        /// <summary>A Heap-on-Node of the given items, item 1 its user root; the HID of item i is i &lt;&lt; 5.</summary>
+        public static byte[] BuildHeap(IList<byte[]> items, byte clientSig)
+        {
             var heap = new BinaryWriterEx();
             int ibHnpm = 12 + items.Sum(i => i.Length);
-            heap.U16(ibHnpm).U8(0xEC).U8(0xBC).U32(1 << 5).U32(0);
+            heap.U16(ibHnpm).U8(0xEC).U8(clientSig).U32(1 << 5).U32(0);
             var offsets = new List<int> { 12 };
             foreach (var item in items)
             {

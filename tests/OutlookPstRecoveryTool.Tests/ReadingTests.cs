@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PstProcessor.Core.Models;
 using PstProcessor.Services.Pst;
+using PstProcessor.Services.Pst.Ltp;
 using Xunit;
 
 namespace OutlookPstRecoveryTool.Tests
@@ -48,7 +49,7 @@ namespace OutlookPstRecoveryTool.Tests
             Assert.Equal(SamplePst.Root + "/Inbox", mail.FolderPath);
             Assert.Equal("Alice Sender <alice@example.com>", mail.From);
             Assert.Equal("alice@example.com", mail.SenderEmail);
-            Assert.Equal(new[] { "Bob Reader <bob@example.com>", "Carol" }, mail.To);
+            Assert.Equal(new[] { "Bob Reader <bob@example.com>", "Carol <carol@example.com>" }, mail.To);
             Assert.Equal(new[] { "Dan Copy" }, mail.Cc);
             Assert.Equal("Plain body line.\r\nSecond line.", mail.BodyPlainText);
             Assert.Equal(SamplePst.Html, mail.BodyHtml);
@@ -79,8 +80,8 @@ namespace OutlookPstRecoveryTool.Tests
             var contact = items.Single(i => i.ItemType == PstItemType.Contact).ContactDetails;
             Assert.Equal(("Erin Example", "Erin", "Example", "Example Corp", "Engineer"),
                 (contact.DisplayName, contact.GivenName, contact.Surname, contact.CompanyName, contact.JobTitle));
-            Assert.Equal(("+1 555 0100", "erin@example.com", "1 Main St", "Springfield"),
-                (contact.MobilePhone, contact.Email1, contact.WorkStreet, contact.WorkCity));
+            Assert.Equal(("+1 555 0100", "erin@example.com", "1 Main St", "Springfield", "IL"),
+                (contact.MobilePhone, contact.Email1, contact.WorkStreet, contact.WorkCity, contact.WorkState));
 
             var task = items.Single(i => i.ItemType == PstItemType.Task).TaskDetails;
             Assert.Equal((SamplePst.Start, SamplePst.Start.AddDays(3)), (task.StartDateUtc.Value, task.DueDateUtc.Value));
@@ -110,6 +111,28 @@ namespace OutlookPstRecoveryTool.Tests
 
             var item = Assert.Single(await ReadAll(path));
             Assert.Equal(("Still here", SamplePst.Root + "/Inbox"), (item.Subject, item.FolderPath));
+        }
+
+        [Fact]
+        public async Task DataBlockThatStartsLikeAnXBlock_IsReadAsData()
+        {
+            string path = Path.Combine(_dir, "plain.pst");
+            var pst = new PstFileWriter(unicode: true, cryptMethod: 0);
+            // Heap header 12, BTH header 8, two records 16 and "Padded" 12: 209 more bytes put the page
+            // map at 257, so the unencrypted block starts with the bytes 1, 1.
+            pst.AddMessage(pst.AddFolder(PstFileWriter.RootFolderNid, "Inbox"), new Props().Str(0x0037, "Padded").Bin(0x0FFF, new byte[209]));
+            pst.Write(path);
+
+            Assert.Equal("Padded", Assert.Single(await ReadAll(path)).Subject);
+        }
+
+        [Fact]
+        public void HeapItemOfAnOverflowBlockThatIsNotLoaded_IsNotFound()
+        {
+            var heap = new HeapOnNode(PstFileWriter.BuildHeap(new[] { new byte[] { 1 }, new byte[] { 2, 3 } }, 0xBC));
+
+            Assert.Equal(new byte[] { 2, 3 }, heap.GetItem(2 << 5));
+            Assert.Empty(heap.GetItem(1 << 16 | 2 << 5));
         }
     }
 }

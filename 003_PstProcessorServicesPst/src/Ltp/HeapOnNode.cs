@@ -133,15 +133,8 @@ namespace PstProcessor.Services.Pst.Ltp
                 // The buffer is expected to hold the concatenated heap blocks, each StandardBlockSize long.
 
                 int globalBlockBase = (int)blockIdx * StandardBlockSize;
-                // If the buffer is too short for that block, the last 8176-byte window is read
-                // instead, so the item can come from a different block than the HID names.
-                if (globalBlockBase + 4 > _block.Length)
-                {
-                    // Caller did not load overflow segments into this buffer.
-                    // Safe fallback ensures no crashes:
-                    globalBlockBase = Math.Max(0, _block.Length - StandardBlockSize);
-                }
-
+                // If the buffer is too short for that block, the caller did not load the overflow
+                // segments into it, so the item is not found; no other block stands in for it.
                 if (globalBlockBase + 4 > _block.Length)
                 {
                     return Array.Empty<byte>();

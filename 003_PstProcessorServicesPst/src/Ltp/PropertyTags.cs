@@ -46,7 +46,7 @@ namespace PstProcessor.Services.Pst.Ltp {
         public const ushort PidTagOwnerName = 0x0062;
         public const ushort PidTagStartDate = 0x0060;
         public const ushort PidTagEndDate = 0x0061;
-        public const ushort PidTagLocation = 0x370B;
+        public const ushort PidTagLocation = 0x3A0D;
         public const ushort PidTagGivenName = 0x3A06;
         public const ushort PidTagSurname = 0x3A11;
         public const ushort PidTagMiddleName = 0x3A44;
@@ -77,9 +77,9 @@ namespace PstProcessor.Services.Pst.Ltp {
         public const ushort PidTagHomeAddressStateOrProvince = 0x3A5C;
         public const ushort PidTagHomeAddressPostalCode = 0x3A5B;
         public const ushort PidTagHomeAddressCountry = 0x3A5A;
-        public const ushort PidTagWorkAddressStreet = 0x3A27;
-        public const ushort PidTagWorkAddressCity = 0x3A28;
-        public const ushort PidTagWorkAddressState = 0x3A29;
+        public const ushort PidTagWorkAddressStreet = 0x3A29;
+        public const ushort PidTagWorkAddressCity = 0x3A27;
+        public const ushort PidTagWorkAddressState = 0x3A28;
         public const ushort PidTagWorkAddressPostalCode = 0x3A2A;
         public const ushort PidTagWorkAddressCountry = 0x3A26;
         public const ushort PidTagPersonalHomePage = 0x3A50;
@@ -116,7 +116,7 @@ namespace PstProcessor.Services.Pst.Ltp {
         public const uint DispidApptEndWhole = 0x820E;
         public const uint DispidApptDuration = 0x8213;
         /// <summary>
-        /// This is a different property from PidTagLocation (0x370B); appointments keep their
+        /// This is a different property from PidTagLocation (0x3A0D); appointments keep their
         /// location in this named property.
         /// </summary>
         public const uint DispidLocation = 0x8208;
@@ -130,7 +130,7 @@ namespace PstProcessor.Services.Pst.Ltp {
 
         // Contact (PSETID_Address)
         public const uint DispidEmail1Addr = 0x8083;
-        public const uint DispidEmail1OriginalDisplayName = 0x8082;
+        public const uint DispidEmail1OriginalDisplayName = 0x8084;
         public const uint DispidEmail2Addr = 0x8093;
         public const uint DispidEmail3Addr = 0x80A3;
         public const uint DispidFileUnder = 0x8005;

@@ -167,7 +167,8 @@ namespace PstProcessor.Services.Pst.Ltp
             uint rowIndexBtreeHid = BitConverter.ToUInt32(tcinfo, 10);
             uint rowMatrixHnid = BitConverter.ToUInt32(tcinfo, 14);
 
-            // Parse columns defined inline at offset 22. Each column is 8 bytes (PropId 2, PropType 2, offset 2, size 1, bit index 1)
+            // Parse columns defined inline at offset 22. Each column is 8 bytes: the 4-byte tag (PropType in
+            // its low word, PropId in its high word), offset 2, size 1, bit index 1
             int colOffset = 22;
             for (int i = 0; i < cCols; i++)
             {
@@ -177,8 +178,8 @@ namespace PstProcessor.Services.Pst.Ltp
 
                 TableColumn column = new()
                 {
-                    PropId = BitConverter.ToUInt16(tcinfo, colOffset),
-                    PropType = BitConverter.ToUInt16(tcinfo, colOffset + 2),
+                    PropId = BitConverter.ToUInt16(tcinfo, colOffset + 2),
+                    PropType = BitConverter.ToUInt16(tcinfo, colOffset),
                     DataOffset = BitConverter.ToUInt16(tcinfo, colOffset + 4),
                     DataSize = tcinfo[colOffset + 6],
                     BitIndex = tcinfo[colOffset + 7]
@@ -219,8 +220,9 @@ namespace PstProcessor.Services.Pst.Ltp
                     if (maskByteIndex < rowOffset + rowSize && maskByteIndex < rowMatrixData.Length)
                     {
                         byte maskByte = rowMatrixData[maskByteIndex];
-                        // Bit index 10 reads mask byte 1 and tests bit value 1 << 2, which is 4.
-                        int maskBitOffset = 1 << (col.BitIndex % 8);
+                        // Bits run from the most significant bit of each byte, so bit index 10
+                        // reads mask byte 1 and tests bit value 1 << 5, which is 32.
+                        int maskBitOffset = 1 << (7 - col.BitIndex % 8);
                         if ((maskByte & maskBitOffset) == 0)
                         {
                             // Cell does not exist (null)

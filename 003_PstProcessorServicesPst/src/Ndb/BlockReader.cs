@@ -27,7 +27,9 @@ namespace PstProcessor.Services.Pst.Ndb
 
             byte[] rawData = ReadRawBlockFromStream(entry.Bref.Ib, entry.DataSize);
 
-            if (rawData.Length >= 8 && rawData[0] == 0x01 && (rawData[1] == 0x01 || rawData[1] == 0x02))
+            // Only an internal block (BID bit 0x02) can be an XBLOCK or XXBLOCK; a data block that
+            // happens to start with the same two bytes is data.
+            if ((bid & 0x02) != 0 && rawData.Length >= 8 && rawData[0] == 0x01 && (rawData[1] == 0x01 || rawData[1] == 0x02))
             {
                 return ReadXBlock(rawData, rawData[1] == 0x02);
             }

@@ -29,6 +29,7 @@ namespace PstProcessor.Services.Pst.Ndb
         public void Load(PstEncodingType encoding)
         {
             _encoding = encoding;
+            bool loadFailed = false;
             try
             {
                 _header = PstFileHeader.Read(_stream, encoding);
@@ -46,10 +47,11 @@ namespace PstProcessor.Services.Pst.Ndb
             catch
             {
                 // Swallow structural errors during load so we can fall back to raw page scavenging instead
+                loadFailed = true;
             }
 
-            // Fallback: if structural BBT/NBT mapping left either index empty, scan the raw pages linearly.
-            if (_nodesByNid.Count == 0 || _blocksByBid.Count == 0)
+            // Fallback: if structural BBT/NBT mapping failed part way or left either index empty, scan the raw pages linearly.
+            if (loadFailed || _nodesByNid.Count == 0 || _blocksByBid.Count == 0)
             {
                 ScavengeRawPages(encoding);
             }

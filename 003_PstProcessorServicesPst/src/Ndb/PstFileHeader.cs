@@ -22,6 +22,7 @@ namespace PstProcessor.Services.Pst.Ndb
         public uint StoredCrcPartial { get; private set; }
         public uint CalculatedCrcPartial { get; private set; }
         public bool IsCrcValid { get; private set; }
+        public bool IsSentinelValid { get; private set; } = true;
 
         /// <summary>
         /// Reads and parses the PST file header from the start of the stream.
@@ -137,7 +138,8 @@ namespace PstProcessor.Services.Pst.Ndb
                 header.CryptMethod = buffer[0x1CD];
 
                 // Validate ANSI sentinel at 460 (bSentinel == 0x80)
-                if (buffer[0x01CC] != 0x80)
+                header.IsSentinelValid = buffer[0x01CC] == 0x80;
+                if (!header.IsSentinelValid)
                 {
                     // Some early ANSI PSTs might not set this, so we check root bounds instead as fallback
                     if (header.NodeBTreeRoot.Ib == 0 || header.BlockBTreeRoot.Ib == 0)

@@ -50,6 +50,8 @@ namespace PstProcessor.Services.Conversion
             // file is also skipped as a duplicate in a later one. Case is ignored when comparing
             // fingerprints.
             var seenFingerprints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The output folders already given to a file of this batch, so that no two files share one.
+            var usedSaveFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             bool cancelled = false;
 
@@ -101,11 +103,13 @@ namespace PstProcessor.Services.Conversion
                     int itemIndex = 0;
                     var sourceName = Path.GetFileNameWithoutExtension(pstFile.FileName);
                     // Output goes to "<name>_Recovered", either next to the source file or under
-                    // OutputDirectory. A second source with the same base name writes into the
-                    // same folder.
+                    // OutputDirectory. A second source of the batch with the same base name gets
+                    // "<name>_Recovered (2)", and so on, so its items and report stay apart.
                     string saveBaseFolder = string.IsNullOrWhiteSpace(options.OutputDirectory)
                         ? Path.Combine(Path.GetDirectoryName(pstFile.FullPath) ?? AppDomain.CurrentDomain.BaseDirectory, sourceName + "_Recovered")
                         : Path.Combine(options.OutputDirectory, sourceName + "_Recovered");
+                    string firstSaveFolder = saveBaseFolder;
+                    for (int n = 2; !usedSaveFolders.Add(saveBaseFolder); n++) saveBaseFolder = $"{firstSaveFolder} ({n})";
 
                     if (options.AutoSaveToDisk && !Directory.Exists(saveBaseFolder))
                     {
@@ -803,9 +807,8 @@ namespace PstProcessor.Services.Conversion
             var sb = new StringBuilder();
             sb.AppendLine("BEGIN:VNOTE");
             sb.AppendLine("VERSION:1.1");
-            // The body is written unescaped on one property line. A multi-line body therefore
-            // continues onto raw lines inside the VNOTE.
-            sb.AppendLine($"BODY;CHARSET=UTF-8:{item.BodyPlainText ?? item.Subject ?? string.Empty}");
+            // The body is escaped like vCard text, so a multi-line body stays on one property line.
+            sb.AppendLine($"BODY;CHARSET=UTF-8:{EscapeVCardText(item.BodyPlainText ?? item.Subject ?? string.Empty)}");
             sb.AppendLine($"DCREATED:{createUtc:yyyyMMdd\\THHmmss\\Z}");
             
             if (note.LastModificationTimeUtc.HasValue)
@@ -894,11 +897,15 @@ namespace PstProcessor.Services.Conversion
                     Directory.CreateDirectory(attachFolder);
                 }
 
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var attachment in item.Attachments)
                 {
-                    // Attachments with the same name in one item are written to the same path, so
-                    // File.Create makes the later one replace the earlier.
-                    var attachName = SanitizeFileName(string.IsNullOrWhiteSpace(attachment.FileName) ? "Attachment.bin" : attachment.FileName);
+                    // Attachments with the same name in one item get " (2)", " (3)" and so on
+                    // before the extension, so no attachment replaces another.
+                    var firstName = SanitizeFileName(string.IsNullOrWhiteSpace(attachment.FileName) ? "Attachment.bin" : attachment.FileName);
+                    var attachName = firstName;
+                    for (int n = 2; !usedNames.Add(attachName); n++)
+                        attachName = $"{Path.GetFileNameWithoutExtension(firstName)} ({n}){Path.GetExtension(firstName)}";
                     var attachFile = Path.Combine(attachFolder, attachName);
 
                     // An attachment with no content factory is skipped and leaves no file behind.
@@ -1098,10 +1105,9 @@ namespace PstProcessor.Services.Conversion
 
                          // Fallback: SHA256 hash of key email content fields
                          using var sha256 = SHA256.Create();
-                         // The body is included only by its length. Two messages with the same
-                         // subject, sender and send time and equal-length bodies therefore share a
-                         // key.
-                         var raw = $"{item.Subject}|{item.From}|{item.SentUtc?.Ticks}|{item.BodyPlainText?.Length}";
+                         // The bodies themselves are included, so two messages with the same
+                         // subject, sender and send time share a key only when their bodies match.
+                         var raw = $"{item.Subject}|{item.From}|{item.SentUtc?.Ticks}|{item.BodyPlainText}|{item.BodyHtml}";
                          var bytes = Encoding.UTF8.GetBytes(raw);
                          var hash = sha256.ComputeHash(bytes);
                          // The hash is written as upper-case hex with the dashes removed. Case
