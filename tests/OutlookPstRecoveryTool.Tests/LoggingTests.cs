@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using OutlookPstRecoveryTool.Services.Logging;
 using PstProcessor.Core.Models;
@@ -12,6 +13,7 @@ namespace OutlookPstRecoveryTool.Tests
         {
             var logger = new NLogLoggingService();
             logger.PurgeAllLogs();
+            var before = DateTime.UtcNow;
 
             logger.LogGeneral(LogSeverity.Warning, "Repair", "Header CRC mismatch on archive.pst");
             logger.LogForensic("Open", @"C:\Mail\archive ""old"".pst", "abc123", "Success", "Encoding: \"Unicode\" \\ line one\nline two");
@@ -22,6 +24,8 @@ namespace OutlookPstRecoveryTool.Tests
             Assert.Equal(("Open", @"C:\Mail\archive ""old"".pst", "abc123", "Success"),
                 (forensic.Action, forensic.SourceFilePath, forensic.SourceFileSha256, forensic.Outcome));
             Assert.Equal("Encoding: \"Unicode\" \\ line one line two", forensic.Message);
+            Assert.Equal(DateTimeKind.Utc, forensic.TimestampUtc.Kind);
+            Assert.InRange(forensic.TimestampUtc, before, DateTime.UtcNow);
 
             logger.PurgeAllLogs();
             Assert.Empty(logger.ReadGeneralLog());

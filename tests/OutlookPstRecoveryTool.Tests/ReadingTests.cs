@@ -134,5 +134,16 @@ namespace OutlookPstRecoveryTool.Tests
             Assert.Equal(new byte[] { 2, 3 }, heap.GetItem(2 << 5));
             Assert.Empty(heap.GetItem(1 << 16 | 2 << 5));
         }
+
+        [Fact]
+        public void ServicesTableContext_KeysCellsByPropertyIdAndReadsOnlyThoseARowHas()
+        {
+            var rows = new[] { new Props().Int(0x0C15, 1).Str(0x3001, "Bob Reader"), new Props().Int(0x0C15, 2) };
+
+            var table = new OutlookPstRecoveryTool.Services.Pst.Ltp.TableContext(new HeapOnNode(PstFileWriter.BuildTableContext(rows)));
+
+            Assert.Equal((1, "Bob Reader"), (table.Rows[0].GetInt32(0x0C15), table.Rows[0].GetString(0x3001)));
+            Assert.Equal((2, null), (table.Rows[1].GetInt32(0x0C15), table.Rows[1].GetString(0x3001)));
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -171,8 +172,9 @@ namespace OutlookPstRecoveryTool.Services.Logging
         private static string FormatGeneral(LogEntry e)
         {
             // This layout must match the regex in ParseGeneralLine; changing one requires changing
-            // the other.
-            return $"{e.TimestampUtc:yyyy-MM-dd HH:mm:ss} UTC [{e.Severity}] ({e.Category}) {e.Message}";
+            // the other. Line breaks in the message are folded as in the forensic log, so each
+            // entry stays on one line.
+            return $"{e.TimestampUtc:yyyy-MM-dd HH:mm:ss} UTC [{e.Severity}] ({e.Category}) {e.Message.Replace("\r", "").Replace("\n", " ")}";
         }
 
         private static string FormatForensicJson(LogEntry e)
@@ -236,7 +238,8 @@ namespace OutlookPstRecoveryTool.Services.Logging
                 string outcome = ExtractJsonProp(line, "outcome");
                 string msg = ExtractJsonProp(line, "message");
                 string user = ExtractJsonProp(line, "user");
-                DateTime.TryParse(ExtractJsonProp(line, "timestampUtc"), out var ts);
+                // RoundtripKind keeps the written UTC value as UTC instead of moving it to local time.
+                DateTime.TryParse(ExtractJsonProp(line, "timestampUtc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var ts);
                 return new LogEntry {
                     TimestampUtc = ts != default ? ts : DateTime.UtcNow,
                     Severity = LogSeverity.Information,

@@ -137,7 +137,8 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
             uint hidRowIndex = BitConverter.ToUInt32(header, 10);
             uint hnidRows = BitConverter.ToUInt32(header, 14);
 
-            // Column descriptors follow the 22-byte TCINFO header.
+            // Column descriptors follow the 22-byte TCINFO header; each starts with the 4-byte tag,
+            // PropType in its low word and PropId in its high word.
             int offset = 22;
             for (int i = 0; i < cCols; i++) {
                 // A header truncated mid-descriptor keeps only the columns read so far instead of
@@ -145,8 +146,8 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
                 if (offset + 8 > header.Length) break;
                 var column = new TableColumn
                 {
-                    PropId = BitConverter.ToUInt16(header, offset),
-                    PropType = BitConverter.ToUInt16(header, offset + 2),
+                    PropId = BitConverter.ToUInt16(header, offset + 2),
+                    PropType = BitConverter.ToUInt16(header, offset),
                     DataOffset = BitConverter.ToUInt16(header, offset + 4),
                     DataSize = header[offset + 6],
                     BitIndex = header[offset + 7]
@@ -174,13 +175,14 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
                 int rowOffset = r * rowSize;
                 var row = new TableRow();
                 foreach (var column in _columns) {
-                    // Example: BitIndex 10 tests bit 2 of the byte one past rgibTiB in the row.
+                    // Bits run from the most significant bit of each byte, so BitIndex 10 tests bit
+                    // value 32 of the byte one past rgibTiB in the row.
                     int existingBitOffset = rowOffset + rgibTiB + (column.BitIndex / 8);
                     // If the bitmap byte falls outside the row, the cell is read as present rather
                     // than skipped.
                     if (existingBitOffset < rowOffset + rowSize && existingBitOffset < rowBytes.Length) {
                         byte existingBitmap = rowBytes[existingBitOffset];
-                        int mask = 1 << (column.BitIndex % 8);
+                        int mask = 1 << (7 - column.BitIndex % 8);
                         if ((existingBitmap & mask) == 0) {
                             continue; // CEB marks this cell as absent for this row
                         }
