@@ -148,10 +148,11 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             if (string.IsNullOrWhiteSpace(html)) return string.Empty;
             try
             {
-                // Block-level tags become newlines before all tags are stripped, so paragraphs do
-                // not run together. The tag must be followed by whitespace, '/' or '>', so "<br>",
-                // "<br/>" and "<p class=..>" match but "<pre>" does not.
-                string textOnly = Regex.Replace(html, "<(br|p|div|h\\d|li)[\\s/>]", "\n", RegexOptions.IgnoreCase);
+                // Block-level tags get a newline before them, and all tags are then stripped, so
+                // paragraphs do not run together. The tag must be followed by whitespace, '/' or
+                // '>', so "<br>", "<br/>" and "<p class=..>" match but "<pre>" does not; the tag
+                // itself is left whole for the strip.
+                string textOnly = Regex.Replace(html, "<(br|p|div|h\\d|li)(?=[\\s/>])", "\n$0", RegexOptions.IgnoreCase);
                 textOnly = Regex.Replace(textOnly, "<[^>]+>", string.Empty);
                 textOnly = System.Net.WebUtility.HtmlDecode(textOnly);
                 // Runs of three or more line breaks shrink to one blank line. This is needed

@@ -777,15 +777,15 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
         private void QuickDetectHeaders()
         {
             // The loop runs on a thread-pool thread over a snapshot, so adding or removing queue
-            // items on the UI thread does not break the enumeration.
+            // items on the UI thread does not break the enumeration. Only items still Queued are
+            // inspected, so the results of an earlier diagnosis or repair stay.
             foreach (var item in QueueItems.ToList())
             {
+                if (item.Status != PstWorkStatus.Queued) continue;
                 try
                 {
                     using var reader = _readerFactory.CreateFor(item.SourcePath);
                     item.Encoding = reader.Encoding;
-                    // A recognized header resets the status to Queued, which also clears a
-                    // Corrupted status from an earlier pass.
                     item.Status = PstWorkStatus.Queued;
                     item.Details = "Header recognized — run Diagnose Health for a full integrity report";
                 }
@@ -809,9 +809,10 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
 
             try
             {
-                // Diagnosis runs one file at a time. An exception from any file ends the whole
-                // loop and leaves that file in Processing.
-                foreach (var item in QueueItems)
+                // Diagnosis runs one file at a time, over a snapshot, so files added or removed
+                // meanwhile do not break the loop. An exception from any file ends the whole loop
+                // and leaves that file in Processing.
+                foreach (var item in QueueItems.ToList())
                 {
                     item.Status = PstWorkStatus.Processing;
                     item.Details = "Validating CRC32 and block allocation...";
@@ -1056,7 +1057,10 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                         var firstRepairedItem = selectedFiles.FirstOrDefault(q => q.Status == PstWorkStatus.Repaired);
                         if (firstRepairedItem != null)
                         {
-                            SelectedViewerPstItem = firstRepairedItem;
+                            // An item already selected is reloaded directly, since the setter
+                            // would see no change and keep the items from before the repair.
+                            if (ReferenceEquals(firstRepairedItem, SelectedViewerPstItem)) LoadRepairedItemsForViewer(firstRepairedItem);
+                            else SelectedViewerPstItem = firstRepairedItem;
                         }
                     }
                     catch (Exception viewEx)
@@ -1095,7 +1099,6 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                 // cancel, the 350 ms pause and the forced 100% are skipped, so the bar does not
                 // claim completion.
                 var wasCancelRequested = _repairCts?.IsCancellationRequested == true;
-                IsBusy = false;
 
                 // Keep the progress UI visible briefly so users can actually see it complete
                 if (!wasCancelRequested)
@@ -1103,10 +1106,12 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                     RepairProgressPercent = 100;
                     RepairProgressText = "Repair Completed";
                     // The await runs inside finally. IsRepairing, and with it the cancel command,
-                    // stays active for this short delay before the bar is hidden.
+                    // stays active for this short delay before the bar is hidden; IsBusy stays
+                    // set too, so no second repair starts on this run's token source.
                     await Task.Delay(350);
                 }
 
+                IsBusy = false;
                 IsRepairing = false;
                 UpdateMetrics(updateStatusText: false);
                 // The token source is disposed only after the last read of its cancellation state.
@@ -1227,12 +1232,15 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                     StatusText = "Saving separate recovered PST files...";
                     AppendLog($"[Save Option 2] Exporting {repairedFiles.Count} PST file(s) to separate directories in: {targetOutput}");
                     int totalSaved = 0;
+                    var usedDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     // Files are saved one after another. A failure stops the remaining files,
-                    // while files saved earlier keep their LastOutputPath.
+                    // while files saved earlier keep their LastOutputPath. A second file with the
+                    // same name gets "<name>_Recovered (2)", and so on, so no two files share a folder.
                     foreach (var file in repairedFiles)
                     {
                         var fileBase = System.IO.Path.GetFileNameWithoutExtension(file.FileName);
                         var separateDir = System.IO.Path.Combine(targetOutput, fileBase + "_Recovered");
+                        for (int n = 2; !usedDirs.Add(separateDir); n++) separateDir = System.IO.Path.Combine(targetOutput, $"{fileBase}_Recovered ({n})");
 
                         AppendLog($"[Save] Exporting '{file.FileName}' ({file.RepairedItems.Count} items) to: {separateDir}");
 
@@ -1355,6 +1363,11 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                     using var inStream = att.RawAttachment.OpenContent();
                     using var outStream = System.IO.File.Create(path);
                     inStream.CopyTo(outStream);
+                }
+                else
+                {
+                    // Nothing can be written, so this is reported as a failure, not a save.
+                    throw new InvalidOperationException("The attachment has no readable content.");
                 }
 
                 AppendLog($"[Attachment Saved] Saved '{name}' to: {path}");
@@ -1744,9 +1757,10 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
         {
             if (obj is ViewerEmailItem email)
             {
-                // Folder filter (per-folder navigation)
+                // Folder filter (per-folder navigation); a blank path is keyed "Inbox", as in the
+                // folder tree.
                 if (SelectedEmailFolder != null && !SelectedEmailFolder.IsAllFolders
-                    && !string.Equals(email.FolderPath, SelectedEmailFolder.FolderPath, StringComparison.OrdinalIgnoreCase))
+                    && !string.Equals(string.IsNullOrWhiteSpace(email.FolderPath) ? "Inbox" : email.FolderPath, SelectedEmailFolder.FolderPath, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }

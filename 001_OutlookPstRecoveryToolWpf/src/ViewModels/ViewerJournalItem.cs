@@ -49,7 +49,7 @@ public class ViewerJournalItem : ViewModelBase
         }
 
         this.Company = !string.IsNullOrWhiteSpace(d?.Company) ? d.Company : "(None)";
-        this.ContactName = !string.IsNullOrWhiteSpace(d?.DocumentName) ? d.DocumentName : (!string.IsNullOrWhiteSpace(item.From) ? item.From : "(None)");
+        this.ContactName = !string.IsNullOrWhiteSpace(item.From) ? item.From : "(None)";
         this.DocumentName = !string.IsNullOrWhiteSpace(d?.DocumentName) ? d.DocumentName : "(None)";
         this.Description = !string.IsNullOrWhiteSpace(item.BodyPlainText) ? item.BodyPlainText : "(No journal activity notes)";
         this.IsOrphanRecovered = item.IsOrphanRecovered;
