@@ -1305,18 +1305,23 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                 }
 
                 int savedCount = 0;
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var att in toSave)
                 {
                     // Only the file-name part of the attachment name is kept, so a name containing
                     // directory parts cannot place the file outside the target folder. A blank
-                    // name becomes "attachment.dat".
+                    // name becomes "attachment.dat". A name already used in this save gets
+                    // " (2)", " (3)" and so on before the extension.
                     var name = System.IO.Path.GetFileName(att.FileName);
                     if (string.IsNullOrWhiteSpace(name)) name = "attachment.dat";
+                    var firstName = name;
+                    for (int n = 2; !usedNames.Add(name); n++)
+                        name = $"{System.IO.Path.GetFileNameWithoutExtension(firstName)} ({n}){System.IO.Path.GetExtension(firstName)}";
 
                     var path = System.IO.Path.Combine(attachmentDir, name);
 
                     // Attachments without a content opener are skipped and are not counted in
-                    // savedCount. Files with the same name overwrite each other.
+                    // savedCount.
                     if (att.RawAttachment?.OpenContent != null)
                     {
                         using var inStream = att.RawAttachment.OpenContent();
