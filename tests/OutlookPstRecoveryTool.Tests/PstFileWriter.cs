@@ -10,7 +10,8 @@ namespace OutlookPstRecoveryTool.Tests
     /// <summary>
     /// Writes small PST files laid out per ../shared/ms-pst-facts.md section 4: a header, Node and
     /// Block BTree pages, then the blocks (data blocks encrypted by the crypt method, internal ones
-    /// never), each node's data a Heap-on-Node holding a property context.
+    /// never), each node's data a Heap-on-Node holding a property context (a recipient table's, a
+    /// table context).
     /// </summary>
     internal sealed class PstFileWriter
     {
