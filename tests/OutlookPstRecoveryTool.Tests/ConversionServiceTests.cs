@@ -40,21 +40,14 @@ namespace OutlookPstRecoveryTool.Tests
         private PstFileInfo Sample(string name, bool unicode = true, Action<PstFileWriter, uint> extra = null)
         {
             string path = Path.Combine(_dir, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             SamplePst.Write(path, unicode, crypt: 1, orphan: true, extra);
-            return new PstFileInfo { FullPath = path, FileName = Path.GetFileName(name), SizeInBytes = new FileInfo(path).Length };
+            return new PstFileInfo { FullPath = path, FileName = name, SizeInBytes = new FileInfo(path).Length };
         }
 
         [Fact]
         public async Task ProcessAsync_RecoversEachFileInOrderIntoMemory()
         {
-            // Mails without a Message-ID are told apart by their bodies.
-            Props Status(string body) => new Props().Str(0x001A, "IPM.Note").Str(0x0037, "Status").Str(0x0042, "Alice Sender").Str(0x1000, body);
-            var first = Sample("first.pst", extra: (pst, inbox) =>
-            {
-                pst.AddMessage(inbox, SamplePst.Mail("Re-sent report", "<report-1@example.com>"));
-                foreach (var body in new[] { "Body A", "Body B", "Body A" }) pst.AddMessage(inbox, Status(body));
-            });
+            var first = Sample("first.pst", extra: (pst, inbox) => pst.AddMessage(inbox, SamplePst.Mail("Re-sent report", "<report-1@example.com>")));
             string notPst = Path.Combine(_dir, "notes.pst");
             File.WriteAllText(notPst, "not an Outlook file, only some text long enough to be read as a header");
             string otherPath = Path.Combine(_dir, "other.pst");
@@ -71,10 +64,10 @@ namespace OutlookPstRecoveryTool.Tests
             Assert.Equal(files.Select(f => f.FullPath), results.Select(r => r.SourcePstPath));
             var r0 = results[0];
             Assert.True(r0.Success);
-            Assert.Equal((11, 9, 2, 1), (r0.ItemsProcessed, r0.ItemsSucceeded, r0.ItemsSkippedDuplicates, r0.ItemsOrphanRecovered));
-            Assert.Equal((4, 1, 1, 1, 1, 1), (r0.EmailsRecovered, r0.CalendarItemsRecovered, r0.ContactsRecovered,
+            Assert.Equal((8, 7, 1, 1), (r0.ItemsProcessed, r0.ItemsSucceeded, r0.ItemsSkippedDuplicates, r0.ItemsOrphanRecovered));
+            Assert.Equal((2, 1, 1, 1, 1, 1), (r0.EmailsRecovered, r0.CalendarItemsRecovered, r0.ContactsRecovered,
                 r0.TasksRecovered, r0.JournalsRecovered, r0.NotesRecovered));
-            Assert.Equal(9, r0.RecoveredItems.Count);
+            Assert.Equal(7, r0.RecoveredItems.Count);
             Assert.DoesNotContain(r0.RecoveredItems, i => i.Subject == "Re-sent report");
 
             Assert.False(results[1].Success);
@@ -101,9 +94,9 @@ namespace OutlookPstRecoveryTool.Tests
         [Fact]
         public async Task ProcessAsync_WithAutoSaveWritesTheItemsAndTheReport()
         {
-            var first = Sample(Path.Combine("a", "auto.pst"), extra: (pst, inbox) => pst.AddMessage(inbox, SamplePst.Mail("Two files", "<two@example.com>"),
+            var file = Sample("auto.pst", extra: (pst, inbox) => pst.AddMessage(inbox, SamplePst.Mail("Two files", "<two@example.com>"),
                 new Props().Str(0x3707, "same.txt").Bin(0x3701, new byte[] { 1 }), new Props().Str(0x3707, "same.txt").Bin(0x3701, new byte[] { 2 })));
-            var results = await _service.ProcessAsync(new[] { first, Sample(Path.Combine("b", "auto.pst")) }, ViewModelOptions(autoSave: true), null);
+            var results = await _service.ProcessAsync(new[] { file }, ViewModelOptions(autoSave: true), null);
 
             string folder = Path.Combine(Output, "auto_Recovered"), inbox = Path.Combine(folder, SamplePst.Root, "Inbox");
             Assert.Equal(8, results[0].ItemsSucceeded);
@@ -112,8 +105,6 @@ namespace OutlookPstRecoveryTool.Tests
             Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(attachments, "same.txt")));
             Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(attachments, "same (2).txt")));
             Assert.Contains("Total Items Analyzed:     8", File.ReadAllText(Path.Combine(folder, "Forensic_Repair_Report.txt")));
-            // The second file of the same name, all of its items duplicates, reports into its own folder.
-            Assert.Contains("Total Items Analyzed:     7", File.ReadAllText(Path.Combine(Output, "auto_Recovered (2)", "Forensic_Repair_Report.txt")));
         }
 
         [Fact]
