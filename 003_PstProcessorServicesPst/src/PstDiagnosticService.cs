@@ -129,9 +129,9 @@ namespace PstProcessor.Services.Pst
                         // and 0x04 as a message. For example, 0x2224 & 0x1F is 0x04.
                         uint nidType = node.Nid & 0x1Fu;
 
-                        if (nidType == 0x02u)
+                        if (nidType == PstConstants.NidTypeNormalFolder)
                             foldersCount++;
-                        else if (nidType == 0x04u)
+                        else if (nidType == PstConstants.NidTypeNormalMessage)
                         {
                             // A message counts as orphaned when its parent ID is zero or is not
                             // found in the node tree. Every message lands in exactly one of the
@@ -157,7 +157,7 @@ namespace PstProcessor.Services.Pst
                                         // 0x001A is the message class property. Matching is prefix
                                         // based and ignores case, so subclasses such as
                                         // IPM.Contact.Custom land in the same bucket.
-                                        string? cls = pc.GetString(0x001A);
+                                        string? cls = pc.GetString(PropertyTags.PidTagMessageClass);
                                         if (!string.IsNullOrEmpty(cls))
                                         {
                                             // Meeting requests and responses are matched anywhere

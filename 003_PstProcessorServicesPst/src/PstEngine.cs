@@ -6,6 +6,7 @@ using System.Linq;
 using PstProcessor.Core.Models;
 using PstProcessor.Services.Pst.Ndb;
 using PstProcessor.Services.Pst.Ltp;
+using static PstProcessor.Services.Pst.Ltp.PropertyTags;
 
 namespace PstProcessor.Services.Pst
 {
@@ -68,7 +69,7 @@ namespace PstProcessor.Services.Pst
 
             // The folder walk starts only from this fixed NID; if it is absent, no folder paths
             // are built and every message comes out of the sweep below under the orphan path.
-            if (_ndb.TryGetNode(0x122u, out var rootNode))
+            if (_ndb.TryGetNode(PstConstants.PstRootFolderId, out var rootNode))
             {
                 // The root is marked visited before the walk so a child entry that points back to
                 // it cannot start a second walk of the same tree.
@@ -83,7 +84,7 @@ namespace PstProcessor.Services.Pst
                 // Only the low five bits of a NID carry its type, so a message NID such as
                 // 0x200024 masks to 0x04 and is kept, while folders (0x02) and other node types
                 // are skipped.
-                if ((node.Nid & 0x1Fu) != 0x04u || visitedMessages.Contains(node.Nid))
+                if ((node.Nid & 0x1Fu) != PstConstants.NidTypeNormalMessage || visitedMessages.Contains(node.Nid))
                     continue;
 
                 PstItem item = null;
@@ -150,7 +151,7 @@ namespace PstProcessor.Services.Pst
             {
                 var nidType = child.Nid & 0x1Fu;
 
-                if (nidType == 0x02u)
+                if (nidType == PstConstants.NidTypeNormalFolder)
                 {
                     // HashSet.Add returns false for a folder already walked, which stops cycles in
                     // the node tree from recursing without end.
@@ -158,7 +159,7 @@ namespace PstProcessor.Services.Pst
                     foreach (var item in WalkFolder(child, displayFolderPath, visitedFolders, visitedMessages, onItemError))
                         yield return item;
                 }
-                else if (nidType == 0x04u)
+                else if (nidType == PstConstants.NidTypeNormalMessage)
                 {
                     // A regular message hanging off the folder.
                     if (!visitedMessages.Add(child.Nid)) continue;
@@ -229,7 +230,7 @@ namespace PstProcessor.Services.Pst
         private string TryReadDisplayName(NbtEntry node)
         {
             var pc = OpenPropertyContext(node.BidData, node.BidSub);
-            return pc == null ? null : pc.GetString(0x3001);
+            return pc == null ? null : pc.GetString(PidTagDisplayName);
         }
 
         /// <summary>Converts one Message node (NID type 0x04) into a <see cref="PstItem"/>.</summary>
@@ -242,25 +243,25 @@ namespace PstProcessor.Services.Pst
 
             // Each ?? chain takes the first property present, so the order of the IDs sets which
             // source wins when several are set.
-            var senderName = pc.GetString(0x0042) ?? pc.GetString(0x0C1A);
-            var senderEmail = pc.GetString(0x5D02) ?? pc.GetString(0x5D01) ?? pc.GetString(0x0065) ?? pc.GetString(0x0C1F);
+            var senderName = pc.GetString(PidTagSentRepresentingName) ?? pc.GetString(PidTagSenderName);
+            var senderEmail = pc.GetString(PidTagSentRepresentingSmtpAddress) ?? pc.GetString(PidTagSenderSmtpAddress) ?? pc.GetString(PidTagSentRepresentingEmailAddress) ?? pc.GetString(PidTagSenderEmailAddress);
             var fromFormatted = FormatAddress(senderName, senderEmail);
 
             var item = new PstItem
             {
                 EntryId = node.Nid.ToString("X8"),
                 FolderPath = folderPath,
-                Subject = pc.GetString(0x0037) ?? "(No Subject)",
+                Subject = pc.GetString(PidTagSubject) ?? "(No Subject)",
                 From = fromFormatted,
                 SenderEmail = senderEmail,
-                MessageId = pc.GetString(0x1035),
-                SentUtc = pc.GetSystemTime(0x0039) ?? pc.GetSystemTime(0x3007),
-                ReceivedUtc = pc.GetSystemTime(0x0E06) ?? pc.GetSystemTime(0x3008) ?? pc.GetSystemTime(0x3007),
-                BodyPlainText = pc.GetString(0x1000),
-                BodyHtml = pc.GetHtmlBody(0x1013),
+                MessageId = pc.GetString(PidTagInternetMessageId),
+                SentUtc = pc.GetSystemTime(PidTagClientSubmitTime) ?? pc.GetSystemTime(PidTagCreationTime),
+                ReceivedUtc = pc.GetSystemTime(PidTagMessageDeliveryTime) ?? pc.GetSystemTime(PidTagLastModificationTime) ?? pc.GetSystemTime(PidTagCreationTime),
+                BodyPlainText = pc.GetString(PidTagBody),
+                BodyHtml = pc.GetHtmlBody(PidTagBodyHtml),
             };
 
-            var importance = pc.GetInt32(0x0017);
+            var importance = pc.GetInt32(PidTagImportance);
             if (importance.HasValue)
                 item.Importance = importance.Value == 0 ? "Low" : importance.Value == 2 ? "High" : "Normal";
 
@@ -293,11 +294,11 @@ namespace PstProcessor.Services.Pst
             if (!hasRecipientTable)
             {
                 // Fallback when no recipients came from a Recipient Table: use the display strings.
-                var displayTo = pc.GetString(0x0E04);
+                var displayTo = pc.GetString(PidTagDisplayTo);
                 if (!string.IsNullOrEmpty(displayTo)) foreach (var r in SplitAddressList(displayTo)) item.To.Add(r);
-                var displayCc = pc.GetString(0x0E03);
+                var displayCc = pc.GetString(PidTagDisplayCc);
                 if (!string.IsNullOrEmpty(displayCc)) foreach (var r in SplitAddressList(displayCc)) item.Cc.Add(r);
-                var displayBcc = pc.GetString(0x0E02);
+                var displayBcc = pc.GetString(PidTagDisplayBcc);
                 if (!string.IsNullOrEmpty(displayBcc)) foreach (var r in SplitAddressList(displayBcc)) item.Bcc.Add(r);
             }
 
@@ -323,7 +324,7 @@ namespace PstProcessor.Services.Pst
                 }
             }
 
-            var msgClass = pc.GetString(0x001A);
+            var msgClass = pc.GetString(PidTagMessageClass);
             item.MessageClass = msgClass;
             // The type is set before the details step, because PopulateSpecializedDetails switches
             // on ItemType.
@@ -377,25 +378,25 @@ namespace PstProcessor.Services.Pst
             }
 
             // Fallback: structural Named Properties Check
-            if (pc.ResolvePropId(namedProps, 0x820Du, 0) != 0 ||
-                pc.ResolvePropId(namedProps, 0x8208u, 0) != 0)
+            if (pc.ResolvePropId(namedProps, DispidApptStartWhole, 0) != 0 ||
+                pc.ResolvePropId(namedProps, DispidLocation, 0) != 0)
                 return PstItemType.Calendar;
 
-            if (pc.HasProperty(0x3A06) || 
-                pc.HasProperty(0x3A11) || 
-                pc.HasProperty(0x3A16) ||
-                pc.ResolvePropId(namedProps, 0x8083u, 0) != 0)
+            if (pc.HasProperty(PidTagGivenName) || 
+                pc.HasProperty(PidTagSurname) || 
+                pc.HasProperty(PidTagCompanyName) ||
+                pc.ResolvePropId(namedProps, DispidEmail1Addr, 0) != 0)
                 return PstItemType.Contact;
 
-            if (pc.ResolvePropId(namedProps, 0x8105u, 0) != 0 ||
-                pc.ResolvePropId(namedProps, 0x8101u, 0) != 0)
+            if (pc.ResolvePropId(namedProps, DispidTaskDueDate, 0) != 0 ||
+                pc.ResolvePropId(namedProps, DispidTaskStatus, 0) != 0)
                 return PstItemType.Task;
 
-            if (pc.ResolvePropId(namedProps, 0x8700u, 0) != 0 ||
-                pc.ResolvePropId(namedProps, 0x8707u, 0) != 0)
+            if (pc.ResolvePropId(namedProps, DispidLogType, 0) != 0 ||
+                pc.ResolvePropId(namedProps, DispidLogDuration, 0) != 0)
                 return PstItemType.Journal;
 
-            if (pc.ResolvePropId(namedProps, 0x8B00u, 0) != 0)
+            if (pc.ResolvePropId(namedProps, DispidNoteColor, 0) != 0)
                 return PstItemType.Note;
 
             // Anything that matches none of the checks is treated as an email.
@@ -407,14 +408,14 @@ namespace PstProcessor.Services.Pst
             switch (item.ItemType)
             {
                 case PstItemType.Calendar:
-                    var startHead = pc.GetSystemTime(namedProps, 0x820Du, 0x0060);
-                    var startTime = startHead ?? pc.GetSystemTime(0x3007);
-                    var endHead = pc.GetSystemTime(namedProps, 0x820Eu, 0x0061);
+                    var startHead = pc.GetSystemTime(namedProps, DispidApptStartWhole, PidTagStartDate);
+                    var startTime = startHead ?? pc.GetSystemTime(PidTagCreationTime);
+                    var endHead = pc.GetSystemTime(namedProps, DispidApptEndWhole, PidTagEndDate);
                     // With no stored end time, the end is set to one hour after the start, e.g. a
                     // 09:00 start gets a 10:00 end.
-                    var endTime = endHead ?? pc.GetSystemTime(0x3008) ?? (startTime.HasValue ? startTime.Value.AddHours(1) : (DateTime?)null);
+                    var endTime = endHead ?? pc.GetSystemTime(PidTagLastModificationTime) ?? (startTime.HasValue ? startTime.Value.AddHours(1) : (DateTime?)null);
                     
-                    var duration = pc.GetInt32(namedProps, 0x8213u, 0);
+                    var duration = pc.GetInt32(namedProps, DispidApptDuration, 0);
                     // Duration is worked out only when none is stored and end is not before start,
                     // e.g. 09:00 to 10:30 gives 90; the fraction of a minute is cut off.
                     if (!duration.HasValue && startTime.HasValue && endTime.HasValue && endTime.Value >= startTime.Value)
@@ -422,15 +423,15 @@ namespace PstProcessor.Services.Pst
                         duration = (int)(endTime.Value - startTime.Value).TotalMinutes;
                     }
 
-                    var loc = pc.GetString(namedProps, 0x8208u, 0x3A0D);
+                    var loc = pc.GetString(namedProps, DispidLocation, PidTagLocation);
                     // When the boolean is absent, the 0x8215 value decides: exactly 1 means
                     // all-day; absent or any other value means false.
-                    var allDay = pc.GetBoolean(namedProps, 0x8200u, 0)
-                              ?? (pc.GetInt32(namedProps, 0x8215u, 0) == 1);
-                    var recurring = pc.GetBoolean(namedProps, 0x8223u, 0) ?? false;
-                    var apptType = pc.GetInt32(namedProps, 0x8217u, 0);
-                    var responseStatusRaw = pc.GetInt32(namedProps, 0x8218u, 0);
-                    var reminderMinutes = pc.GetInt32(namedProps, 0x8501u, 0);
+                    var allDay = pc.GetBoolean(namedProps, DispidApptAllDay, 0)
+                              ?? (pc.GetInt32(namedProps, DispidApptSubType, 0) == 1);
+                    var recurring = pc.GetBoolean(namedProps, DispidApptRecur, 0) ?? false;
+                    var apptType = pc.GetInt32(namedProps, DispidApptStateFlags, 0);
+                    var responseStatusRaw = pc.GetInt32(namedProps, DispidResponseStatus, 0);
+                    var reminderMinutes = pc.GetInt32(namedProps, DispidReminderDelta, 0);
 
                     // Switching on a nullable int: a missing value and any unlisted code both fall
                     // to the default label.
@@ -469,64 +470,64 @@ namespace PstProcessor.Services.Pst
                 case PstItemType.Contact:
                     // Email1 falls back to the plain 0x39FE property when the named property is
                     // absent; Email2 and Email3 have no fallback.
-                    var mail1 = pc.GetString(namedProps, 0x8083u, 0x3003) ?? pc.GetString(0x39FE);
-                    var mail2 = pc.GetString(namedProps, 0x8093u, 0);
-                    var mail3 = pc.GetString(namedProps, 0x80A3u, 0);
+                    var mail1 = pc.GetString(namedProps, DispidEmail1Addr, PidTagEmailAddress) ?? pc.GetString(PidTagSmtpAddress);
+                    var mail2 = pc.GetString(namedProps, DispidEmail2Addr, 0);
+                    var mail3 = pc.GetString(namedProps, DispidEmail3Addr, 0);
 
                     item.ContactDetails = new PstContactDetails
                     {
-                        DisplayName = pc.GetString(0x3001) ?? item.Subject,
-                        GivenName = pc.GetString(0x3A06),
-                        MiddleName = pc.GetString(0x3A44),
-                        Surname = pc.GetString(0x3A11),
-                        Title = pc.GetString(0x3A45),
-                        Suffix = pc.GetString(0x3A05),
-                        Nickname = pc.GetString(0x3A4F),
-                        CompanyName = pc.GetString(0x3A16),
-                        JobTitle = pc.GetString(0x3A17),
-                        Department = pc.GetString(0x3A18),
-                        OfficeLocation = pc.GetString(0x3A19),
-                        Profession = pc.GetString(0x3A46),
-                        PrimaryPhone = pc.GetString(0x3A1A),
-                        BusinessPhone = pc.GetString(0x3A08),
-                        BusinessPhone2 = pc.GetString(0x3A1B),
-                        HomePhone = pc.GetString(0x3A09),
-                        HomePhone2 = pc.GetString(0x3A2F),
-                        MobilePhone = pc.GetString(0x3A1C),
-                        BusinessFax = pc.GetString(0x3A24),
-                        HomeFax = pc.GetString(0x3A25),
-                        OtherPhone = pc.GetString(0x3A1F),
+                        DisplayName = pc.GetString(PidTagDisplayName) ?? item.Subject,
+                        GivenName = pc.GetString(PidTagGivenName),
+                        MiddleName = pc.GetString(PidTagMiddleName),
+                        Surname = pc.GetString(PidTagSurname),
+                        Title = pc.GetString(PidTagDisplayNamePrefix),
+                        Suffix = pc.GetString(PidTagGeneration),
+                        Nickname = pc.GetString(PidTagNickname),
+                        CompanyName = pc.GetString(PidTagCompanyName),
+                        JobTitle = pc.GetString(PidTagTitle),
+                        Department = pc.GetString(PidTagDepartmentName),
+                        OfficeLocation = pc.GetString(PidTagOfficeLocation),
+                        Profession = pc.GetString(PidTagProfession),
+                        PrimaryPhone = pc.GetString(PidTagPrimaryTelephoneNumber),
+                        BusinessPhone = pc.GetString(PidTagBusinessTelephoneNumber),
+                        BusinessPhone2 = pc.GetString(PidTagBusiness2TelephoneNumber),
+                        HomePhone = pc.GetString(PidTagHomeTelephoneNumber),
+                        HomePhone2 = pc.GetString(PidTagHome2TelephoneNumber),
+                        MobilePhone = pc.GetString(PidTagMobileTelephoneNumber),
+                        BusinessFax = pc.GetString(PidTagBusinessFaxNumber),
+                        HomeFax = pc.GetString(PidTagHomeFaxNumber),
+                        OtherPhone = pc.GetString(PidTagOtherTelephoneNumber),
                         Email1 = mail1,
                         Email2 = mail2,
                         Email3 = mail3,
-                        WorkStreet = pc.GetString(0x3A29),
-                        WorkCity = pc.GetString(0x3A27),
-                        WorkState = pc.GetString(0x3A28),
-                        WorkPostalCode = pc.GetString(0x3A2A),
-                        WorkCountry = pc.GetString(0x3A26),
-                        HomeStreet = pc.GetString(0x3A5D),
-                        HomeCity = pc.GetString(0x3A59),
-                        HomeState = pc.GetString(0x3A5C),
-                        HomePostalCode = pc.GetString(0x3A5B),
-                        HomeCountry = pc.GetString(0x3A5A),
-                        PostalAddress = pc.GetString(0x3A15),
-                        WebPage = pc.GetString(0x3A50) ?? pc.GetString(0x3A51),
-                        Birthday = pc.GetSystemTime(0x3A42),
-                        Anniversary = pc.GetSystemTime(0x3A41),
+                        WorkStreet = pc.GetString(PidTagWorkAddressStreet),
+                        WorkCity = pc.GetString(PidTagWorkAddressCity),
+                        WorkState = pc.GetString(PidTagWorkAddressState),
+                        WorkPostalCode = pc.GetString(PidTagWorkAddressPostalCode),
+                        WorkCountry = pc.GetString(PidTagWorkAddressCountry),
+                        HomeStreet = pc.GetString(PidTagHomeAddressStreet),
+                        HomeCity = pc.GetString(PidTagHomeAddressCity),
+                        HomeState = pc.GetString(PidTagHomeAddressStateOrProvince),
+                        HomePostalCode = pc.GetString(PidTagHomeAddressPostalCode),
+                        HomeCountry = pc.GetString(PidTagHomeAddressCountry),
+                        PostalAddress = pc.GetString(PidTagPostalAddress),
+                        WebPage = pc.GetString(PidTagPersonalHomePage) ?? pc.GetString(PidTagBusinessHomePage),
+                        Birthday = pc.GetSystemTime(PidTagBirthday),
+                        Anniversary = pc.GetSystemTime(PidTagWeddingAnniversary),
                         Notes = item.BodyPlainText
                     };
                     break;
 
                 case PstItemType.Task:
-                    var tStart = pc.GetSystemTime(namedProps, 0x8104u, 0x0060) 
-                              ?? pc.GetSystemTime(0x3007);
+                    var tStart = pc.GetSystemTime(namedProps, DispidTaskStartDate, PidTagStartDate) 
+                              ?? pc.GetSystemTime(PidTagCreationTime);
                               
-                    var tDue = pc.GetSystemTime(namedProps, 0x8105u, 0x0061)
-                            ?? pc.GetSystemTime(0x3008)
+                    var tDue = pc.GetSystemTime(namedProps, DispidTaskDueDate, PidTagEndDate)
+                            ?? pc.GetSystemTime(PidTagLastModificationTime)
                             ?? (tStart.HasValue ? tStart.Value.AddDays(7) : (DateTime?)null);
                             
-                    var tDate = pc.GetSystemTime(namedProps, 0x810Fu, 0);
-                    var tStatusRaw = pc.GetInt32(namedProps, 0x8101u, 0); // 0=NotStarted, 1=InProgress, 2=Completed, 3=Waiting, 4=Deferred
+                    var tDate = pc.GetSystemTime(namedProps, DispidTaskDateCompleted, 0);
+                    var tStatusRaw = pc.GetInt32(namedProps, DispidTaskStatus, 0); // 0=NotStarted, 1=InProgress, 2=Completed, 3=Waiting, 4=Deferred
                     
                     string tStatus = tStatusRaw switch
                     {
@@ -537,10 +538,10 @@ namespace PstProcessor.Services.Pst
                         _ => "Not Started"
                     };
 
-                    var tPercent = pc.GetDouble(namedProps, 0x8102u, 0) ?? 0d;
+                    var tPercent = pc.GetDouble(namedProps, DispidTaskPercentComplete, 0) ?? 0d;
                     // When the completion flag is absent, completion follows the status: only
                     // status 2 counts as complete.
-                    var tComplete = pc.GetBoolean(namedProps, 0x811Cu, 0) ?? (tStatusRaw == 2);
+                    var tComplete = pc.GetBoolean(namedProps, DispidTaskComplete, 0) ?? (tStatusRaw == 2);
 
                     item.TaskDetails = new PstTaskDetails
                     {
@@ -551,21 +552,21 @@ namespace PstProcessor.Services.Pst
                         PercentComplete = tPercent,
                         IsComplete = tComplete,
                         Priority = item.Importance ?? "Normal",
-                        TotalWorkMinutes = pc.GetInt32(namedProps, 0x8111u, 0),
-                        ActualWorkMinutes = pc.GetInt32(namedProps, 0x8110u, 0),
-                        Owner = pc.GetString(namedProps, 0x811Fu, 0x0062)
+                        TotalWorkMinutes = pc.GetInt32(namedProps, DispidTaskEstimatedEffort, 0),
+                        ActualWorkMinutes = pc.GetInt32(namedProps, DispidTaskActualEffort, 0),
+                        Owner = pc.GetString(namedProps, DispidTaskOwner, PidTagOwnerName)
                     };
                     break;
 
                 case PstItemType.Journal:
                     // A missing activity type defaults to "Phone call" and is never left null.
-                    var logCls = pc.GetString(namedProps, 0x8700u, 0) ?? "Phone call";
-                    var jStart = pc.GetSystemTime(namedProps, 0x8706u, 0x0060)
-                              ?? pc.GetSystemTime(0x3007);
-                    var jEnd = pc.GetSystemTime(namedProps, 0x8708u, 0x0061)
-                            ?? pc.GetSystemTime(0x3008);
+                    var logCls = pc.GetString(namedProps, DispidLogType, 0) ?? "Phone call";
+                    var jStart = pc.GetSystemTime(namedProps, DispidLogStart, PidTagStartDate)
+                              ?? pc.GetSystemTime(PidTagCreationTime);
+                    var jEnd = pc.GetSystemTime(namedProps, DispidLogEnd, PidTagEndDate)
+                            ?? pc.GetSystemTime(PidTagLastModificationTime);
                     
-                    var jDur = pc.GetInt32(namedProps, 0x8707u, 0);
+                    var jDur = pc.GetInt32(namedProps, DispidLogDuration, 0);
                     if (!jDur.HasValue && jStart.HasValue && jEnd.HasValue && jEnd.Value >= jStart.Value)
                     {
                         jDur = (int)(jEnd.Value - jStart.Value).TotalMinutes;
@@ -577,13 +578,13 @@ namespace PstProcessor.Services.Pst
                         StartTimeUtc = jStart,
                         EndTimeUtc = jEnd,
                         DurationMinutes = jDur,
-                        DocumentName = pc.GetString(namedProps, 0x8702u, 0),
-                        Company = pc.GetString(0x3A16)
+                        DocumentName = pc.GetString(namedProps, DispidLogDocName, 0),
+                        Company = pc.GetString(PidTagCompanyName)
                     };
                     break;
 
                 case PstItemType.Note:
-                    var colorInt = pc.GetInt32(namedProps, 0x8B00u, 0);
+                    var colorInt = pc.GetInt32(namedProps, DispidNoteColor, 0);
                     string noteColor = colorInt switch
                     {
                         0 => "Blue",
@@ -597,10 +598,10 @@ namespace PstProcessor.Services.Pst
                     item.NoteDetails = new PstNoteDetails
                     {
                         Color = noteColor,
-                        Width = pc.GetInt32(namedProps, 0x8B02u, 0) ?? 200,
-                        Height = pc.GetInt32(namedProps, 0x8B03u, 0) ?? 160,
-                        CreationTimeUtc = pc.GetSystemTime(0x3007) ?? item.SentUtc,
-                        LastModificationTimeUtc = pc.GetSystemTime(0x3008)
+                        Width = pc.GetInt32(namedProps, DispidNoteWidth, 0) ?? 200,
+                        Height = pc.GetInt32(namedProps, DispidNoteHeight, 0) ?? 160,
+                        CreationTimeUtc = pc.GetSystemTime(PidTagCreationTime) ?? item.SentUtc,
+                        LastModificationTimeUtc = pc.GetSystemTime(PidTagLastModificationTime)
                     };
                     break;
             }
@@ -622,9 +623,9 @@ namespace PstProcessor.Services.Pst
             {
                 // Recipient type 2 goes to Cc and 3 to Bcc; 1, a missing type and any other value
                 // go to To.
-                var type = row.GetInt32(0x0C15);
-                var name = row.GetString(0x3001);
-                var email = row.GetString(0x39FE) ?? row.GetString(0x3003);
+                var type = row.GetInt32(PidTagRecipientType);
+                var name = row.GetString(PidTagDisplayName);
+                var email = row.GetString(PidTagSmtpAddress) ?? row.GetString(PidTagEmailAddress);
                 var formatted = FormatAddress(name, email);
                 // Rows with neither a name nor an email are dropped.
                 if (string.IsNullOrEmpty(formatted)) continue;
@@ -643,20 +644,20 @@ namespace PstProcessor.Services.Pst
             var pc = OpenPropertyContext(attachmentSubnode.BidData, attachmentSubnode.BidSub);
             if (pc == null) return null;
 
-            var methodValue = pc.GetInt32(0x3705);
+            var methodValue = pc.GetInt32(PidTagAttachMethod);
             // Method 5 marks an embedded message; it changes the default file name, the default
             // content type and how content is opened.
             var isEmbedded = methodValue.HasValue && methodValue.Value == 5;
-            var fileName = pc.GetString(0x3707) ?? pc.GetString(0x3704);
+            var fileName = pc.GetString(PidTagAttachLongFilename) ?? pc.GetString(PidTagAttachFilename);
             if (string.IsNullOrEmpty(fileName))
                 fileName = isEmbedded ? "embedded_message.msg" : "attachment.bin";
 
-            var contentType = pc.GetString(0x370E);
+            var contentType = pc.GetString(PidTagAttachMimeTag);
             if (isEmbedded && string.IsNullOrEmpty(contentType))
                 contentType = "message/rfc822";
 
-            var contentId = pc.GetString(0x3712);
-            var size = pc.GetInt32(0x0E20) ?? 0;
+            var contentId = pc.GetString(PidTagAttachContentId);
+            var size = pc.GetInt32(PidTagAttachSize) ?? 0;
 
             // Content is read here, while the engine's file is open, so the opener still works
             // after the reader is disposed; each call returns a new stream over those bytes.
@@ -664,7 +665,7 @@ namespace PstProcessor.Services.Pst
             if (isEmbedded)
             {
                 byte[] internalBytes = null;
-                try { internalBytes = pc.GetBinary(0x3701); }
+                try { internalBytes = pc.GetBinary(PidTagAttachDataBinary); }
                 catch { }
                 opener = () => 
                 {
@@ -678,7 +679,7 @@ namespace PstProcessor.Services.Pst
             }
             else
             {
-                var bytes = pc.GetBinary(0x3701);
+                var bytes = pc.GetBinary(PidTagAttachDataBinary);
                 // A missing value gives an empty stream, not null.
                 opener = () => new MemoryStream(bytes ?? new byte[0]);
             }

@@ -102,8 +102,8 @@ namespace PstProcessor.Services.Pst.Ltp
                 var propContext = new PropertyContext(hn, subNodeResolver, null);
 
                 // 4. Extract the entry stream (0x0003) and the string stream (0x0004)
-                byte[] indexArray = propContext.GetBinary(0x0003);
-                byte[] stringArray = propContext.GetBinary(0x0004);
+                byte[] indexArray = propContext.GetBinary(PropertyTags.PidTagNameidStreamEntry);
+                byte[] stringArray = propContext.GetBinary(PropertyTags.PidTagNameidStreamString);
 
                 // Fewer than 8 bytes cannot hold a single entry.
                 if (indexArray == null || indexArray.Length < 8)

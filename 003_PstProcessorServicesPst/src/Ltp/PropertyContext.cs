@@ -278,7 +278,7 @@ namespace PstProcessor.Services.Pst.Ltp
             if (!_properties.TryGetValue(propId, out var entry)) return null;
 
             // PST String types: PT_STRING8 (0x001E) or PT_UNICODE (0x001F)
-            if (entry.propType == 0x001F)
+            if (entry.propType == PropertyTags.PT_UNICODE)
             {
                 return GetUnicodeString(propId);
             }
@@ -350,7 +350,7 @@ namespace PstProcessor.Services.Pst.Ltp
             if (!_properties.TryGetValue(propId, out var entry)) return null;
 
             // Check if it's inline integer or out-of-line data
-            if (entry.propType == 0x0003) // PT_LONG is inline
+            if (entry.propType == PropertyTags.PT_LONG) // inline
             {
                 // A value stored as a 32-bit integer is widened to double directly from the inline
                 // bytes.
@@ -472,7 +472,7 @@ namespace PstProcessor.Services.Pst.Ltp
         {
             if (!_properties.TryGetValue(propId, out var entry)) return null;
 
-            if (entry.propType == 0x001F || entry.propType == 0x001E)
+            if (entry.propType == PropertyTags.PT_UNICODE || entry.propType == PropertyTags.PT_STRING8)
             {
                 // HTML stored as a string property
                 return GetString(propId);

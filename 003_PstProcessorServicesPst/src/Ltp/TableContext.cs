@@ -274,19 +274,19 @@ namespace PstProcessor.Services.Pst.Ltp
                 uint raw4 = BitConverter.ToUInt32(buffer, offset);
 
                 // If property type is String or Binary, the data is an HNID
-                if (col.PropType == 0x001F) // PT_UNICODE HNID
+                if (col.PropType == PropertyTags.PT_UNICODE) // HNID
                 {
                     byte[] strBytes = ResolveHnidBytes(raw4);
                     return strBytes != null ? Encoding.Unicode.GetString(strBytes).TrimEnd('\0') : null;
                 }
-                if (col.PropType == 0x001E) // PT_STRING8 HNID
+                if (col.PropType == PropertyTags.PT_STRING8) // HNID
                 {
                     byte[] strBytes = ResolveHnidBytes(raw4);
                     // String8 cells use the system default encoding; no message codepage is
                     // applied here.
                     return strBytes != null ? Encoding.Default.GetString(strBytes).TrimEnd('\0') : null;
                 }
-                if (col.PropType == 0x0102) // PT_BINARY HNID
+                if (col.PropType == PropertyTags.PT_BINARY) // HNID
                 {
                     return ResolveHnidBytes(raw4);
                 }
@@ -298,7 +298,7 @@ namespace PstProcessor.Services.Pst.Ltp
             // 8-byte values: Int64 or SysTime
             if (size == 8)
             {
-                if (col.PropType == 0x0040) // PT_SYSTIME
+                if (col.PropType == PropertyTags.PT_SYSTIME)
                 {
                     long fileTime = BitConverter.ToInt64(buffer, offset);
                     try { return DateTime.FromFileTimeUtc(fileTime); }
