@@ -413,7 +413,7 @@ namespace PstProcessor.Services.Pst
                     var endHead = pc.GetSystemTime(namedProps, DispidApptEndWhole, PidTagEndDate);
                     // With no stored end time, the end is set to one hour after the start, e.g. a
                     // 09:00 start gets a 10:00 end.
-                    var endTime = endHead ?? pc.GetSystemTime(PidTagLastModificationTime) ?? (startTime.HasValue ? startTime.Value.AddHours(1) : (DateTime?)null);
+                    var endTime = endHead ?? pc.GetSystemTime(PidTagLastModificationTime) ?? (startTime.HasValue ? startTime.Value.AddHours(1) : null);
                     
                     var duration = pc.GetInt32(namedProps, DispidApptDuration, 0);
                     // Duration is worked out only when none is stored and end is not before start,
@@ -524,7 +524,7 @@ namespace PstProcessor.Services.Pst
                               
                     var tDue = pc.GetSystemTime(namedProps, DispidTaskDueDate, PidTagEndDate)
                             ?? pc.GetSystemTime(PidTagLastModificationTime)
-                            ?? (tStart.HasValue ? tStart.Value.AddDays(7) : (DateTime?)null);
+                            ?? (tStart.HasValue ? tStart.Value.AddDays(7) : null);
                             
                     var tDate = pc.GetSystemTime(namedProps, DispidTaskDateCompleted, 0);
                     var tStatusRaw = pc.GetInt32(namedProps, DispidTaskStatus, 0); // 0=NotStarted, 1=InProgress, 2=Completed, 3=Waiting, 4=Deferred

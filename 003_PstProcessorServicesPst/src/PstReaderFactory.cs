@@ -22,7 +22,7 @@ namespace PstProcessor.Services.Pst
         {
             PstEncodingType encoding = _headerDetector.DetectEncoding(filePath);
             return encoding != PstEncodingType.Unicode
-                ? (IPstReader)new AnsiPstReader(_logger)
+                ? new AnsiPstReader(_logger)
                 : new UnicodePstReader(_logger);
         }
     }

@@ -354,7 +354,7 @@ namespace PstProcessor.Services.Pst.Ltp
             {
                 // A value stored as a 32-bit integer is widened to double directly from the inline
                 // bytes.
-                return (double)BitConverter.ToInt32(entry.valueBytes, 0);
+                return BitConverter.ToInt32(entry.valueBytes, 0);
             }
 
             // Otherwise resolve variable length item (usually out-of-line 8-byte values)

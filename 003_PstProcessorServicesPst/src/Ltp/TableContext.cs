@@ -158,13 +158,8 @@ namespace PstProcessor.Services.Pst.Ltp
             }
 
             byte cCols = tcinfo[1];
-            // The row index BTree and these offset fields besides the bitmask start are read but
-            // not used for row parsing.
-            ushort rgibTiStart = BitConverter.ToUInt16(tcinfo, 2);
-            ushort rgibTiEnd = BitConverter.ToUInt16(tcinfo, 4);
             ushort bitmaskStart = BitConverter.ToUInt16(tcinfo, 6);
             ushort rowSize = BitConverter.ToUInt16(tcinfo, 8);
-            uint rowIndexBtreeHid = BitConverter.ToUInt32(tcinfo, 10);
             uint rowMatrixHnid = BitConverter.ToUInt32(tcinfo, 14);
 
             // Parse columns defined inline at offset 22. Each column is 8 bytes: the 4-byte tag (PropType in

@@ -115,7 +115,7 @@ namespace PstProcessor.Services.Pst.Ndb
             if (!visited.Add(pageRef.Ib)) return; // cycle guard
 
             var buffer = new byte[pageSize];
-            if ((ulong)((long)pageRef.Ib + pageSize) > (ulong)stream.Length) return;
+            if (pageRef.Ib + (ulong)pageSize > (ulong)stream.Length) return;
 
             stream.Seek((long)pageRef.Ib, SeekOrigin.Begin);
             if (stream.Read(buffer, 0, buffer.Length) < pageSize) return;
@@ -130,15 +130,13 @@ namespace PstProcessor.Services.Pst.Ndb
             // Entry-area header: offset0=rgEntries count, 1=cEntMax, 2=cbEntSize, 3=cLevel
             int rgEntryOffset = isAnsi ? pageSize - trailerSize - 4 : pageSize - trailerSize - 8;
             byte cEntries = buffer[rgEntryOffset];
-            _ = buffer[rgEntryOffset + 1]; // cEntMax
             byte cbEntSize = buffer[rgEntryOffset + 2];
             byte cLevel = buffer[rgEntryOffset + 3];
 
-            int startOfEntries = rgEntryOffset;
             for (int i = 0; i < cEntries; i++)
             {
                 int entryOffset = i * cbEntSize;
-                if (entryOffset + cbEntSize > startOfEntries) break;
+                if (entryOffset + cbEntSize > rgEntryOffset) break;
 
                 if (cLevel == 0)
                 {

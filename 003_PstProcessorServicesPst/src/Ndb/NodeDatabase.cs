@@ -56,7 +56,7 @@ namespace PstProcessor.Services.Pst.Ndb
                 ScavengeRawPages(encoding);
             }
 
-            byte cryptMethod = _header?.CryptMethod ?? (byte)1;
+            byte cryptMethod = _header?.CryptMethod ?? 1;
             _blockReader = new BlockReader(_stream, _blocksByBid, cryptMethod, encoding);
         }
 
