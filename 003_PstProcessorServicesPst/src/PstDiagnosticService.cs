@@ -152,8 +152,8 @@ namespace PstProcessor.Services.Pst
                                     byte[] data = db.ReadBlockBytes(node.BidData);
                                     if (data != null && data.Length > 0)
                                     {
-                                        var ltp = new HeapOnNode(data);
-                                        var pc = new PropertyContext(ltp);
+                                        var heap = new HeapOnNode(data);
+                                        var pc = new PropertyContext(heap);
                                         // 0x001A is the message class property. Matching is prefix
                                         // based and ignores case, so subclasses such as
                                         // IPM.Contact.Custom land in the same bucket.

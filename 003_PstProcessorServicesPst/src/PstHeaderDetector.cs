@@ -24,12 +24,12 @@ namespace PstProcessor.Services.Pst
                 if (header.Length < 14)
                     throw new InvalidDataException("File is too small to be a valid PST or OST database.");
 
-                bool isStandard = header[0] == PstSignature[0] && header[1] == PstSignature[1]
+                bool isPst = header[0] == PstSignature[0] && header[1] == PstSignature[1]
                         && header[2] == PstSignature[2] && header[3] == PstSignature[3];
-                bool isOutlookData = header[0] == OstSignature[0] && header[1] == OstSignature[1]
+                bool isOst = header[0] == OstSignature[0] && header[1] == OstSignature[1]
                         && header[2] == OstSignature[2] && header[3] == OstSignature[3];
 
-                if (!isStandard && !isOutlookData)
+                if (!isPst && !isOst)
                     throw new InvalidDataException("Not a recognized Outlook PST/OST file (bad header signature).");
 
                 ushort version = BitConverter.ToUInt16(header, VersionOffset);

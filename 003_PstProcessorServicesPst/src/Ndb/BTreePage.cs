@@ -128,15 +128,15 @@ namespace PstProcessor.Services.Pst.Ndb
             }
 
             // Entry-area header: offset0=rgEntries count, 1=cEntMax, 2=cbEntSize, 3=cLevel
-            int rgEntryOffset = isAnsi ? pageSize - trailerSize - 4 : pageSize - trailerSize - 8;
-            byte cEntries = buffer[rgEntryOffset];
-            byte cbEntSize = buffer[rgEntryOffset + 2];
-            byte cLevel = buffer[rgEntryOffset + 3];
+            int entryAreaEnd = isAnsi ? pageSize - trailerSize - 4 : pageSize - trailerSize - 8;
+            byte cEntries = buffer[entryAreaEnd];
+            byte cbEntSize = buffer[entryAreaEnd + 2];
+            byte cLevel = buffer[entryAreaEnd + 3];
 
             for (int i = 0; i < cEntries; i++)
             {
                 int entryOffset = i * cbEntSize;
-                if (entryOffset + cbEntSize > rgEntryOffset) break;
+                if (entryOffset + cbEntSize > entryAreaEnd) break;
 
                 if (cLevel == 0)
                 {

@@ -207,7 +207,7 @@ namespace PstProcessor.Services.Conversion
                             }
 
                             // Build the forensic event description
-                            var faultEnc = item.IsOrphanRecovered ? "Orphan node detached from B-tree parent folder reference" :
+                            var faultFound = item.IsOrphanRecovered ? "Orphan node detached from B-tree parent folder reference" :
                                            item.Attachments != null && item.Attachments.Count > 0 ? "Attachment binary stream descriptor verified and aligned" :
                                            "Block checksum verification normalized and encoding aligned";
 
@@ -220,7 +220,7 @@ namespace PstProcessor.Services.Conversion
 
                             var folderTrunc = string.IsNullOrWhiteSpace(item.FolderPath) ? "Root" : item.FolderPath;
                             
-                            var eventMsg = $"[FORENSIC EVENT #{itemIndex:D4}] Type: {item.ItemType,-8} | Subject: '{subjectTrunc}' | Folder: '{folderTrunc}' | Fault: {faultEnc} | Action: {fixApplied}";
+                            var eventMsg = $"[FORENSIC EVENT #{itemIndex:D4}] Type: {item.ItemType,-8} | Subject: '{subjectTrunc}' | Folder: '{folderTrunc}' | Fault: {faultFound} | Action: {fixApplied}";
                             
                             if (options.CreateForensicReport)
                             {
