@@ -36,7 +36,7 @@ namespace PstProcessor.Services.Pst
 
         public static PstEngine Open(string filePath, PstEncodingType encoding)
         {
-            var stream = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+            var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
                 var ndb = new NodeDatabase(stream);

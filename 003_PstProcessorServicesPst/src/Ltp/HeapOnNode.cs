@@ -2,6 +2,7 @@ namespace PstProcessor.Services.Pst.Ltp
 {
     using PstProcessor.Services.Pst.Ndb;
     using System;
+    using System.IO;
 
     /// <summary>
     /// Parses a standard subnode block's internal Heap-on-Node container structure.
@@ -40,7 +41,7 @@ namespace PstProcessor.Services.Pst.Ltp
 
             if (_block.Length < 8)
             {
-                throw new System.IO.InvalidDataException("Heap-on-Node block is too small to contain a valid header.");
+                throw new InvalidDataException("Heap-on-Node block is too small to contain a valid header.");
             }
 
             // 1. Parse standard HNHDR header
@@ -49,7 +50,7 @@ namespace PstProcessor.Services.Pst.Ltp
 
             if (bSig != ExpectedSignature)
             {
-                throw new System.IO.InvalidDataException($"Expected Heap-on-Node signature 0x{ExpectedSignature:X2} but found 0x{bSig:X2}. " +
+                throw new InvalidDataException($"Expected Heap-on-Node signature 0x{ExpectedSignature:X2} but found 0x{bSig:X2}. " +
                     "The node may not contain a valid Property or Table Context.");
             }
 
@@ -60,7 +61,7 @@ namespace PstProcessor.Services.Pst.Ltp
             // 2. Parse Page Map / Allocation Offset Table
             if (ibHnpm + 4 > blockBytes.Length)
             {
-                throw new System.IO.InvalidDataException("Heap-on-Node page map offset is outside block bounds.");
+                throw new InvalidDataException("Heap-on-Node page map offset is outside block bounds.");
             }
 
             // Number of allocations is at the start of the page map
@@ -108,7 +109,7 @@ namespace PstProcessor.Services.Pst.Ltp
                 // Case A: Item is local to the current block (block 0, containing the HNHDR header)
                 if (index >= _allocationOffsets.Length)
                 {
-                    throw new System.IO.InvalidDataException($"Heap index {index} is out of range for block 0.");
+                    throw new InvalidDataException($"Heap index {index} is out of range for block 0.");
                 }
 
                 // The heap index is 1-based, so index 1 reads offsets 0 and 1.
@@ -120,7 +121,7 @@ namespace PstProcessor.Services.Pst.Ltp
                 // array.
                 if (length < 0 || endOffset > _block.Length)
                 {
-                    throw new System.IO.InvalidDataException("Corrupted heap allocation map: offsets out of range.");
+                    throw new InvalidDataException("Corrupted heap allocation map: offsets out of range.");
                 }
 
                 var item = new byte[length];

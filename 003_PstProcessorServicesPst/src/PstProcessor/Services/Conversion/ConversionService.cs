@@ -241,7 +241,7 @@ namespace PstProcessor.Services.Conversion
                         {
                             result.ItemsFailed++;
                             result.ErrorMessages.Add($"Item '{item.Subject}': {ex.Message}");
-                            _logger.LogGeneral(Core.Models.LogSeverity.Error, "Repair", $"Failed recovering item in {pstFile.FileName}: {ex.Message}");
+                            _logger.LogGeneral(LogSeverity.Error, "Repair", $"Failed recovering item in {pstFile.FileName}: {ex.Message}");
                         }
                     }
 
@@ -270,7 +270,7 @@ namespace PstProcessor.Services.Conversion
                 {
                     result.ItemsFailed++;
                     result.ErrorMessages.Add(ex.Message);
-                    _logger.LogGeneral(Core.Models.LogSeverity.Critical, "Repair", $"Fatal error repairing {pstFile.FullPath}: {ex.Message}");
+                    _logger.LogGeneral(LogSeverity.Critical, "Repair", $"Fatal error repairing {pstFile.FullPath}: {ex.Message}");
                 }
                 finally
                 {
@@ -341,7 +341,7 @@ namespace PstProcessor.Services.Conversion
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogGeneral(Core.Models.LogSeverity.Error, "Save", $"Failed saving item '{item.Subject}': {ex.Message}");
+                    _logger.LogGeneral(LogSeverity.Error, "Save", $"Failed saving item '{item.Subject}': {ex.Message}");
                 }
             }
 
