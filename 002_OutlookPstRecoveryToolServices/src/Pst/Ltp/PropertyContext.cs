@@ -225,7 +225,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
             }
             // Any type other than 0x001F, including non-string types, is decoded with the ANSI
             // encoding.
-            return entry.Type == 0x001F ? GetUnicodeString(propId) : GetAnsiString(propId);
+            return entry.Type == PropertyTags.PT_UNICODE ? GetUnicodeString(propId) : GetAnsiString(propId);
         }
 
         public DateTime? GetSystemTime(ushort propId)
@@ -280,7 +280,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
             }
 
             // PtypInteger32 is stored inline and widened; an 8-byte double is stored out of line.
-            if (entry.Type == 0x0003) {
+            if (entry.Type == PropertyTags.PT_LONG) {
                 // Type 0x0003 is widened from the inline value, so e.g. inline 42 returns 42.0
                 // without any heap lookup.
                 return BitConverter.ToInt32(entry.ValueBytes, 0);
@@ -349,7 +349,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
             if (!_properties.TryGetValue(propId, out var entry)) {
                 return null;
             }
-            if (entry.Type == 0x001F || entry.Type == 0x001E) {
+            if (entry.Type == PropertyTags.PT_UNICODE || entry.Type == PropertyTags.PT_STRING8) {
                 // PtypString/PtypString8: decode according to the declared string type.
                 return GetString(propId);
             }

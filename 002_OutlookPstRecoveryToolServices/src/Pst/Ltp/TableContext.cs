@@ -214,24 +214,24 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
                     return col.DataSize == 1 ? (object)buffer[offset] : BitConverter.ToUInt16(buffer, offset);
                 case 4:
                     uint raw = BitConverter.ToUInt32(buffer, offset);
-                    if (col.PropType == 0x001F) {
+                    if (col.PropType == PropertyTags.PT_UNICODE) {
                         var bytes = ResolveHnidBytes(raw);
                         return bytes == null ? null : Encoding.Unicode.GetString(bytes).TrimEnd('\0');
                     }
-                    if (col.PropType == 0x001E) {
+                    if (col.PropType == PropertyTags.PT_STRING8) {
                         var ansiBytes = ResolveHnidBytes(raw);
                         // Uses the system default encoding; PropertyContext's codepage handling
                         // does not apply to tables.
                         return ansiBytes == null ? null : Encoding.Default.GetString(ansiBytes).TrimEnd('\0');
                     }
-                    if (col.PropType == 0x0102) {
+                    if (col.PropType == PropertyTags.PT_BINARY) {
                         return ResolveHnidBytes(raw); // raw bytes (attachment data etc.)
                     }
                     // Four-byte cells of other types stay as the raw uint, including HNIDs of
                     // types not listed above.
                     return raw;
                 case 8:
-                    if (col.PropType == 0x0040) {
+                    if (col.PropType == PropertyTags.PT_SYSTIME) {
                         long fileTime = BitConverter.ToInt64(buffer, offset);
                         try {
                             return DateTime.FromFileTimeUtc(fileTime);
