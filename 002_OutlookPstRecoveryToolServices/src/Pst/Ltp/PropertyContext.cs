@@ -150,7 +150,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
         public bool HasProperty(ushort propId) => _properties.ContainsKey(propId);
 
         public ushort? GetPropertyType(ushort propId) =>
-            _properties.TryGetValue(propId, out var entry) ? entry.Type : (ushort?)null;
+            _properties.TryGetValue(propId, out var entry) ? entry.Type : null;
 
         /// <summary>
         /// Resolves where this property's value actually lives (fixed-size inline, or some kind of
@@ -286,7 +286,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
                 return BitConverter.ToInt32(entry.ValueBytes, 0);
             }
             var bytes = ResolveBytes(propId, isFixedSizeInline: false);
-            return bytes == null || bytes.Length < 8 ? (double?)null : BitConverter.ToDouble(bytes, 0);
+            return bytes == null || bytes.Length < 8 ? null : BitConverter.ToDouble(bytes, 0);
         }
 
         public byte[] GetBinary(ushort propId) => ResolveBytes(propId, isFixedSizeInline: false);

@@ -47,12 +47,12 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
         /// </summary>
         public int? GetInt32(ushort propId) =>
             _values.TryGetValue(propId, out var value)
-                ? value is int i ? i : value is uint u ? unchecked((int)u) : value is short s ? s : value is ushort us ? us : value is byte b ? b : (int?)null
+                ? value is int i ? i : value is uint u ? unchecked((int)u) : value is short s ? s : value is ushort us ? us : value is byte b ? b : null
                 : null;
 
         public uint? GetUInt32(ushort propId) =>
             _values.TryGetValue(propId, out var value)
-                ? value is uint u ? u : value is int i ? unchecked((uint)i) : (uint?)null
+                ? value is uint u ? u : value is int i ? unchecked((uint)i) : null
                 : null;
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
         /// </summary>
         public ulong? GetUInt64(ushort propId) =>
             _values.TryGetValue(propId, out var value)
-                ? value is ulong u ? u : value is long l ? unchecked((ulong)l) : value is uint ui ? ui : value is int i ? unchecked((ulong)i) : (ulong?)null
+                ? value is ulong u ? u : value is long l ? unchecked((ulong)l) : value is uint ui ? ui : value is int i ? unchecked((ulong)i) : null
                 : null;
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
         /// </summary>
         public DateTime? GetDateTime(ushort propId) =>
             _values.TryGetValue(propId, out var value)
-                ? value is DateTime dt ? dt : value is long l ? TryFromFileTimeUtc(l) : value is ulong ul ? TryFromFileTimeUtc(unchecked((long)ul)) : (DateTime?)null
+                ? value is DateTime dt ? dt : value is long l ? TryFromFileTimeUtc(l) : value is ulong ul ? TryFromFileTimeUtc(unchecked((long)ul)) : null
                 : null;
 
         public byte[] GetBinary(ushort propId) =>
@@ -132,9 +132,7 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
             byte cCols = header[1];
             // rgib: end offsets of the 4/8-byte, 2-byte and 1-byte data blocks and of the existence
             // bitmap, i.e. the bitmap starts at rgibTiB and a whole row is rgibTiC bytes long.
-            ushort rgibTiR = BitConverter.ToUInt16(header, 2), rgibTiM = BitConverter.ToUInt16(header, 4);
             ushort rgibTiB = BitConverter.ToUInt16(header, 6), rgibTiC = BitConverter.ToUInt16(header, 8);
-            uint hidRowIndex = BitConverter.ToUInt32(header, 10);
             uint hnidRows = BitConverter.ToUInt32(header, 14);
 
             // Column descriptors follow the 22-byte TCINFO header; each starts with the 4-byte tag,
