@@ -17,11 +17,11 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
         // instead of being misread as a Property Context.
         private const byte BTreeOnHeapSignature = 0xB5;
 
+        private readonly HeapOnNode _heap;
         /// <summary>
         /// Each value is kept as its 4 inline bytes (cbEnt 6 minus the 2-byte type); variable-size
         /// types hold an HNID there rather than the payload.
         /// </summary>
-        private readonly HeapOnNode _heap;
         private readonly Dictionary<ushort, (ushort Type, byte[] ValueBytes)> _properties = new Dictionary<ushort, (ushort, byte[])>();
         /// <summary>
         /// Used for PtypString8 values; a PidTagMessageCodepage stored in this PC overrides

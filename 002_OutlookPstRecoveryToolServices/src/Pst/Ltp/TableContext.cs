@@ -175,13 +175,13 @@ namespace OutlookPstRecoveryTool.Services.Pst.Ltp
                 foreach (var column in _columns) {
                     // Bits run from the most significant bit of each byte, so BitIndex 10 tests bit
                     // value 32 of the byte one past rgibTiB in the row.
-                    int existingBitOffset = rowOffset + rgibTiB + (column.BitIndex / 8);
+                    int existenceByteOffset = rowOffset + rgibTiB + (column.BitIndex / 8);
                     // If the bitmap byte falls outside the row, the cell is read as present rather
                     // than skipped.
-                    if (existingBitOffset < rowOffset + rowSize && existingBitOffset < rowBytes.Length) {
-                        byte existingBitmap = rowBytes[existingBitOffset];
+                    if (existenceByteOffset < rowOffset + rowSize && existenceByteOffset < rowBytes.Length) {
+                        byte existenceByte = rowBytes[existenceByteOffset];
                         int mask = 1 << (7 - column.BitIndex % 8);
-                        if ((existingBitmap & mask) == 0) {
+                        if ((existenceByte & mask) == 0) {
                             continue; // CEB marks this cell as absent for this row
                         }
                     }
