@@ -17,7 +17,7 @@ namespace OutlookPstRecoveryTool.Wpf.Infrastructure
         public AsyncRelayCommand(Func<Task> executeAsync, Func<bool> canExecute = null)
             : this(
                 _ => executeAsync(),
-                canExecute == null ? (Predicate<object>)null : _ => canExecute())
+                canExecute == null ? null : _ => canExecute())
         {
         }
 

@@ -12,7 +12,7 @@ namespace OutlookPstRecoveryTool.Wpf.Infrastructure
         public RelayCommand(Action execute, Func<bool> canExecute = null)
             : base(
                 _ => execute(),
-                canExecute == null ? (Predicate<object>)null : _ => canExecute())
+                canExecute == null ? null : _ => canExecute())
         {
             if (execute == null) throw new ArgumentNullException(nameof(execute));
         }

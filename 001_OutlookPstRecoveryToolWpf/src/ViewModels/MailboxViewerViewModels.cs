@@ -139,7 +139,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
 
             // Toggles the select-all flag. Each toggle overwrites every attachment's selection
             // through the property setter.
-            SelectAllAttachmentsCommand = new RelayCommand(() => { bool newValue = !IsAllAttachmentsSelected; IsAllAttachmentsSelected = newValue; });
+            SelectAllAttachmentsCommand = new RelayCommand(() => IsAllAttachmentsSelected = !IsAllAttachmentsSelected);
             SaveSelectedAttachmentsCommand = new RelayCommand(() => RequestSaveAttachmentsAction?.Invoke(this, true));
         }
 

@@ -677,7 +677,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             // The result is true when every item is selected, false when none is, and null when
             // they are mixed. The flag is raised around the assignment so the setter does not push
             // the value back onto every item.
-            IsAllSelected = allSelected ? true : (allDeselected ? (bool?)false : null);
+            IsAllSelected = allSelected ? true : (allDeselected ? false : null);
             _isUpdatingAllSelected = false;
         }
 
@@ -1028,7 +1028,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                     if (res.Success)
                     {
                         qItem.Status = PstWorkStatus.Repaired;
-                        qItem.Details = $"Repaired: {(res.ItemsSucceeded)} items (Click Save icon to export)";
+                        qItem.Details = $"Repaired: {res.ItemsSucceeded} items (Click Save icon to export)";
                     }
                     else
                     {
