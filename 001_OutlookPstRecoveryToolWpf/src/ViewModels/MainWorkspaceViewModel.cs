@@ -1291,7 +1291,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
 
             outDir = EnsureOutputParentFolder(outDir);
 
-            var safeSubject = SanitizePath(string.IsNullOrWhiteSpace(emailItem.Subject) ? "Email" : emailItem.Subject);
+            var safeSubject = SanitizeFileName(string.IsNullOrWhiteSpace(emailItem.Subject) ? "Email" : emailItem.Subject);
             // The subject is cut to 40 characters to keep the attachment folder path short.
             if (safeSubject.Length > 40) safeSubject = safeSubject.Substring(0, 40);
 
@@ -1342,7 +1342,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             }
         }
 
-        private static string SanitizePath(string input)
+        private static string SanitizeFileName(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return "Email";
             var invalid = System.IO.Path.GetInvalidFileNameChars();
