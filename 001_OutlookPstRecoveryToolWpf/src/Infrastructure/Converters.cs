@@ -86,7 +86,7 @@ namespace OutlookPstRecoveryTool.Wpf.Infrastructure
                     }
                 }
             }
-            return System.Windows.Media.Brushes.Transparent;
+            return Brushes.Transparent;
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace OutlookPstRecoveryTool.Wpf.Infrastructure
                 }
             }
             // Gray is the fallback when the key is absent or no application is running.
-            return System.Windows.Media.Brushes.Gray;
+            return Brushes.Gray;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

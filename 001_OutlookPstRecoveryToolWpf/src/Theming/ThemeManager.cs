@@ -37,7 +37,7 @@ namespace OutlookPstRecoveryTool.Wpf.Theming
 
         public static void Apply(AppTheme theme)
         {
-            var app = System.Windows.Application.Current;
+            var app = Application.Current;
             if (app != null)
             {
                 string uri = theme == AppTheme.Dark ? DarkThemeUri : LightThemeUri;

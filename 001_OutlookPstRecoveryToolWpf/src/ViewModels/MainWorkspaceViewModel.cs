@@ -229,7 +229,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
                         {
                             var target = SelectedViewerPstItem ??
                                          QueueItems.FirstOrDefault(q =>
-                                             q.Status == OutlookPstRecoveryTool.Wpf.Models.PstWorkStatus.Repaired) ??
+                                             q.Status == PstWorkStatus.Repaired) ??
                                          QueueItems.FirstOrDefault();
                             // Assigning a different item reloads through the SelectedViewerPstItem
                             // setter. When the target is already selected or is null, that setter
@@ -583,7 +583,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
         public ICommand ViewRepairedCommand { get; }
 
         // Drag & drop + file scanning
-        public void AddFilesFromPaths(System.Collections.Generic.IEnumerable<string> paths)
+        public void AddFilesFromPaths(IEnumerable<string> paths)
         {
             int added = 0;
             foreach (var path in paths)
@@ -798,7 +798,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             }
             // The metrics update touches UI-bound properties, so it is marshalled back to the
             // dispatcher once all headers are checked.
-            System.Windows.Application.Current?.Dispatcher.Invoke(() => UpdateMetrics());
+            Application.Current?.Dispatcher.Invoke(() => UpdateMetrics());
         }
 
         private async Task DiagnoseHealthAsync()
@@ -1191,11 +1191,11 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             var dlg = new OutlookPstRecoveryTool.Wpf.Views.Common.SaveOptionsDialog(EnsureOutputParentFolder(
                 !string.IsNullOrWhiteSpace(OutputDirectory)
                     ? OutputDirectory
-                    : Environment.GetFolderPath(System.Environment.SpecialFolder.Personal)));
+                    : Environment.GetFolderPath(Environment.SpecialFolder.Personal)));
             // Setting the owner keeps the modal dialog centred over, and in front of, the main
             // window.
-            if (System.Windows.Application.Current?.MainWindow != null)
-                dlg.Owner = System.Windows.Application.Current.MainWindow;
+            if (Application.Current?.MainWindow != null)
+                dlg.Owner = Application.Current.MainWindow;
 
             if (dlg.ShowDialog() != true) return;
 
@@ -1561,7 +1561,7 @@ namespace OutlookPstRecoveryTool.Wpf.ViewModels
             // The log can be written from background threads, for example during
             // QuickDetectHeaders, so the bound collection is only changed on the UI dispatcher.
             // With no Application, the line is dropped.
-            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            Application.Current?.Dispatcher.Invoke(() =>
             {
                 LogLines.Add(line);
                 // When the log passes 2500 lines, the 400 oldest are dropped, leaving 2101. This

@@ -34,7 +34,7 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Common
             {
                 Description = "Select Destination Folder for Repaired PST Files",
                 SelectedPath = !string.IsNullOrWhiteSpace(TxtOutputDir.Text) &&
-                               System.IO.Directory.Exists(TxtOutputDir.Text)
+                               Directory.Exists(TxtOutputDir.Text)
                                 ? TxtOutputDir.Text
                                 : Environment.GetFolderPath(Environment.SpecialFolder.Personal)
             };

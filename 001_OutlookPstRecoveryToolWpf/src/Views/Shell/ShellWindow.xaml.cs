@@ -37,20 +37,20 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Shell
 
             _viewModel.ShowAboutDialogAction = () =>
             {
-                var dialog = new OutlookPstRecoveryTool.Wpf.Views.Common.AboutDialog();
+                var dialog = new AboutDialog();
                 dialog.Owner = this;
                 dialog.ShowDialog();
             };
             _viewModel.ShowGuideDialogAction = () =>
             {
-                var dialog = new OutlookPstRecoveryTool.Wpf.Views.Common.UserGuideDialog();
+                var dialog = new UserGuideDialog();
                 dialog.Owner = this;
                 dialog.ShowDialog();
             };
 
             _viewModel.ShowActivateLicenseAction = () =>
             {
-                var dialog = new OutlookPstRecoveryTool.Wpf.Views.Common.ActivateLicenseDialog(_licenseService);
+                var dialog = new ActivateLicenseDialog(_licenseService);
                 dialog.Owner = this;
                 dialog.ShowDialog();
             };
@@ -131,7 +131,7 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Shell
         /// </summary>
         private void QueueToolbar_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.OriginalSource is System.Windows.DependencyObject dep)
+            if (e.OriginalSource is DependencyObject dep)
             {
                 var textBox = FindVisualParent<TextBox>(dep);
                 if (textBox == null && SearchTextBox != null && SearchTextBox.IsKeyboardFocused)
@@ -147,10 +147,10 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Shell
         /// </summary>
         private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
         {
-            var parentObject = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            var parentObject = VisualTreeHelper.GetParent(child);
             while (parentObject != null && !(parentObject is T))
             {
-                parentObject = System.Windows.Media.VisualTreeHelper.GetParent(parentObject);
+                parentObject = VisualTreeHelper.GetParent(parentObject);
             }
             return parentObject as T;
         }
@@ -163,10 +163,10 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Shell
         {
             if (parent == null) return null;
 
-            int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
+            int count = VisualTreeHelper.GetChildrenCount(parent);
             for (int i = 0; i < count; i++)
             {
-                var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+                var child = VisualTreeHelper.GetChild(parent, i);
 
                 if (child is T element)
                 {
@@ -242,7 +242,7 @@ namespace OutlookPstRecoveryTool.Wpf.Views.Shell
                 "Exit Outlook PST Recovery Tool",
                 "Exit Application",
                 "Stay Here",
-                _viewModel.IsProgressActive ? System.Windows.MessageBoxImage.Warning : System.Windows.MessageBoxImage.Question);
+                _viewModel.IsProgressActive ? MessageBoxImage.Warning : MessageBoxImage.Question);
 
             // Anything other than Yes, including closing the dialog itself, keeps the window open.
             if (result != MessageBoxResult.Yes)
